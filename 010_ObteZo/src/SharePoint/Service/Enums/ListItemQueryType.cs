@@ -1,0 +1,29 @@
+namespace ObteZo.SharePoint.Service.Enums
+{
+  /// <summary>
+  /// Enum used for providing type of queried objects.
+  /// </summary>
+  [System.Flags]
+  public enum ListItemQueryType : int
+  {
+    /// <summary>
+    /// Query ListItems
+    /// </summary>
+    ListItem = 0x00000001,
+
+    /// <summary>
+    /// Query Documents
+    /// </summary>
+    Document = 0x00000002,
+
+    /// <summary>
+    /// Query Folders
+    /// </summary>
+    Folder = 0x00000004,
+
+    /// <summary>
+    /// Query all kinds of objects
+    /// </summary>
+    All = 0x0000000F
+  }
+}
