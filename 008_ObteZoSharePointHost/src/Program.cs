@@ -58,15 +58,13 @@ namespace ObteZo.SharePoint.Host
                     Singleton<Logger>.Instance.LogTrace(@"Parent application is not running, exiting ...");
                 }
 
-                if (xlInstanceMutex != null)
+                if ((xlInstanceMutex != null) && (false == CancellationToken))
                 {
                     // Readiness is only signalled after hosting was started and the parent is
                     // known to be alive.
                     xlGuard.Set();
                     Singleton<Logger>.Instance.LogTrace(@"Signaled.");
 
-                    // The loop exits at once when startup failed, since the startup error path
-                    // sets CancellationToken.
                     while (false == CancellationToken)
                     {
                         try
