@@ -1,0 +1,52 @@
+// Stand-in for Prism 4's Bootstrapper (not the real library): the start-up sequence that
+// creates the shell and initializes the modules.
+using System.Windows;
+using Microsoft.Practices.Prism.Regions;
+
+namespace Microsoft.Practices.Prism
+{
+    public abstract class Bootstrapper
+    {
+        /// <summary>
+        /// The shell that CreateShell returned.
+        /// </summary>
+        protected DependencyObject Shell { get; set; }
+
+        public void Run()
+        {
+            Run(true);
+        }
+
+        public abstract void Run(bool runWithDefaultConfiguration);
+
+        protected abstract void ConfigureServiceLocator();
+
+        /// <summary>
+        /// The behaviors attached to every region. Add your own with AddIfMissing in an override.
+        /// </summary>
+        protected virtual IRegionBehaviorFactory ConfigureDefaultRegionBehaviors()
+        {
+            return Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IRegionBehaviorFactory>();
+        }
+
+        protected abstract DependencyObject CreateShell();
+
+        /// <summary>
+        /// Makes a Window shell the application's main window and shows it.
+        /// </summary>
+        protected virtual void InitializeShell()
+        {
+            var window = Shell as Window;
+            if (window != null)
+            {
+                if (Application.Current != null)
+                {
+                    Application.Current.MainWindow = window;
+                }
+                window.Show();
+            }
+        }
+
+        protected abstract void InitializeModules();
+    }
+}
