@@ -135,7 +135,7 @@ namespace ObteZo.Framework
             {
                 StackFrame lStackFrame = new StackFrame(1, true);
 
-                throw new ObjectDisposedException(Singleton<StringManager>.Instance.ConditionException(xiArgName, lStackFrame.GetFileName(), lStackFrame.GetFileLineNumber()));
+                throw new ObjectDisposedException(Singleton<StringManager>.Instance.NonDisposedException(xiArgName, lStackFrame.GetFileName(), lStackFrame.GetFileLineNumber()));
             }
         }
     }
