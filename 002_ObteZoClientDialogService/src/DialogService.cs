@@ -151,16 +151,20 @@ namespace ObteZo.ClientDialogService
                 Message = string.IsNullOrEmpty(message) ? MessageResource.TaskInProgress : message
             };
 
+            // The style helpers need the window handle, which exists from SourceInitialized on.
+            m_BusyWindow.SourceInitialized += (xiSender, xiEventArgs) =>
+            {
             UI.DisableMinimize(m_BusyWindow);
             UI.DisableMaximize(m_BusyWindow);
             // The close, minimize and maximize buttons are disabled so the user cannot dismiss the
             // window; only HideBusyWindow ends it.
             UI.DisableCloseButton(m_BusyWindow);
 #pragma warning disable 618
-            // Style bits are changed after the Disable calls and before ShowDialog, while the
-            // window is not yet shown.
+            // Style bits are changed after the Disable calls, before the window is first
+            // rendered.
             UI.ModifyStyles(m_BusyWindow, 0, 0xCC0000);
 #pragma warning restore 618
+            };
             m_BusyWindow.ShowDialog();
         }
 
@@ -186,12 +190,15 @@ namespace ObteZo.ClientDialogService
                 Message = string.IsNullOrEmpty(message) ? MessageResource.TaskInProgress : message
             };
 
+            m_BusyCancelWindow.SourceInitialized += (xiSender, xiEventArgs) =>
+            {
             UI.DisableMinimize(m_BusyCancelWindow);
             UI.DisableMaximize(m_BusyCancelWindow);
             UI.DisableCloseButton(m_BusyCancelWindow);
 #pragma warning disable 618
             UI.ModifyStyles(m_BusyCancelWindow, 0, 0xCC0000);
 #pragma warning restore 618
+            };
 
             return m_BusyCancelWindow.ShowDialog();
         }

@@ -1,5 +1,6 @@
 using System.Configuration;
 using ObteZo.Framework;
+using ObteZo.Framework.Utility;
 
 namespace ObteZo.CommonControls.DatabaseWizard.Configuration
 {

@@ -52,7 +52,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.Configuration
                     }
                     else
                     {
-                        sqlInstance.AuthenticationMode = SmoAuthenticationMode.Windows;
+                        sqlInstance.AuthenticationMode = SmoAuthenticationMode.WindowsAuthentication;
                     }
                     sqlInstance.UserName = msSqlInstance.UserName;
                     xoSqlInstance = sqlInstance;

@@ -48,7 +48,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.Models
                     stringBuilder.DataSource = AttachedSqlInstance.Name;
                     // SQL login puts the user name and password into the connection string;
                     // Windows login uses integrated security only.
-                    stringBuilder.IntegratedSecurity = (AttachedSqlInstance.AuthenticationMode == SmoAuthenticationMode.Windows);
+                    stringBuilder.IntegratedSecurity = (AttachedSqlInstance.AuthenticationMode == SmoAuthenticationMode.WindowsAuthentication);
                     stringBuilder.InitialCatalog = DbName;
                     if (!stringBuilder.IntegratedSecurity)
                     {
@@ -80,7 +80,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.Models
                 smo.RemoteFolder = System.IO.Path.GetDirectoryName(CurrentDbFiles[0].UncPath);
             }
             // If Windows authentication exists
-            if (CurrentSqlInstance.AuthenticationMode == SmoAuthenticationMode.Windows)
+            if (CurrentSqlInstance.AuthenticationMode == SmoAuthenticationMode.WindowsAuthentication)
             {
                 return smo.AttachDatabaseWindows(CurrentSqlInstance.Name, filePaths);
             }
@@ -99,7 +99,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.Models
         {
             Smo smo = Smo.Instance;
             // If Windows authentication exists
-            if (AttachedSqlInstance.AuthenticationMode == SmoAuthenticationMode.Windows)
+            if (AttachedSqlInstance.AuthenticationMode == SmoAuthenticationMode.WindowsAuthentication)
             {
                 // Detach uses AttachedSqlInstance, not CurrentSqlInstance, so it reaches the
                 // server where the database was attached.

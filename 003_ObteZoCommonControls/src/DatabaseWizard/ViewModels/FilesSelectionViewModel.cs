@@ -432,7 +432,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                             //eg  <data-file uuid="" type="0" device-config-file-type="1" path="c" spec="Package for DTS Storage.mdf" qualifier="DTS Storage"/>
                             var pathDiskLetter = xFileNodeIterator.Current.GetAttribute("path", "").Replace(":", ""); //drive letter without the colon
                             var relativePath = xFileNodeIterator.Current.GetAttribute("spec", ""); //"Package for DTS Storage.mdf"
-                            databaseFilesAssociation.AddFile(safesetPath + '\\' + pathDiskLetter + relativePath);
+                            databaseFilesAssociation.AddFile(safesetPath + '\\' + pathDiskLetter + '\\' + relativePath.TrimStart('\\'));
                         }
 
 

@@ -129,6 +129,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 {
                     m_IsWindowsAuthentication = value;
                     RaisePropertyChanged(() => IsWindowsAuthentication);
+                    Validate();
                 }
             }
         }
@@ -183,6 +184,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 {
                     m_IsManuallyEnteredInstance = value;
                     RaisePropertyChanged(() => IsManuallyEnteredInstance);
+                    Validate();
                 }
             }
         }
@@ -219,6 +221,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 {
                     m_SqlInstance = value;
                     RaisePropertyChanged(() => SqlInstance);
+                    Validate();
                 }
             }
         }
@@ -237,6 +240,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 {
                     m_Username = value;
                     RaisePropertyChanged(() => Username);
+                    Validate();
                 }
             }
         }
@@ -291,6 +295,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 {
                     m_SelectedSqlInstance = value;
                     RaisePropertyChanged(() => SelectedSqlInstance);
+                    Validate();
                 }
             }
         }
@@ -546,7 +551,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
             {
                 SqlInstance = instance.Name;
                 // Only the user name is restored for SQL login; the password is never loaded.
-                if (instance.AuthenticationMode == SmoAuthenticationMode.Windows)
+                if (instance.AuthenticationMode == SmoAuthenticationMode.WindowsAuthentication)
                 {
                     IsWindowsAuthentication = true;
                 }
@@ -576,11 +581,11 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
             // If Windows authentication is enabled
             if (IsWindowsAuthentication)
             {
-                instance.AuthenticationMode = SmoAuthenticationMode.Windows;
+                instance.AuthenticationMode = SmoAuthenticationMode.WindowsAuthentication;
             }
             else
             {
-                instance.AuthenticationMode = SmoAuthenticationMode.Sql;
+                instance.AuthenticationMode = SmoAuthenticationMode.SqlServerAuthentication;
                 instance.UserName = Username;
             }
             MsSqlServerSection.SaveConfiguration(instance);
@@ -620,11 +625,11 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 // If Windows authentication is enabled
                 if (IsWindowsAuthentication)
                 {
-                    instance.AuthenticationMode = SmoAuthenticationMode.Windows;
+                    instance.AuthenticationMode = SmoAuthenticationMode.WindowsAuthentication;
                 }
                 else
                 {
-                    instance.AuthenticationMode = SmoAuthenticationMode.Sql;
+                    instance.AuthenticationMode = SmoAuthenticationMode.SqlServerAuthentication;
                     instance.UserName = Username;
                     instance.Password = Password.ToString();
                 }
