@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using ObteZo.ClientInfrastructure.Core;
-using ObteZo.ClientInfrastructure.Extensions;
+using ObteZo.ClientInfrastructure.Extentions.Collections;
 using ObteZo.ClientInfrastructure.Interfaces;
 using ObteZo.ClientInfrastructure.Models;
 using ObteZo.Framework;
@@ -77,7 +78,7 @@ namespace ObteZo.ModuleRecovery.Services
 		{
 			return DoAsyncGuardedOperation(
 				() =>
-				ECM360DataServiceProxy.GetWebSites(parent.ObjectId),
+				ECM360DataServiceProxy.GetWebSites(parent.Id),
 					(ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving web sites failed."), null);
 		}
 
@@ -109,7 +110,7 @@ namespace ObteZo.ModuleRecovery.Services
 		{
 			return DoAsyncGuardedOperation(
 				() =>
-				ECM360DataServiceProxy.GetLists(parentWeb.ObjectId, xiLibraryOnly),
+				ECM360DataServiceProxy.GetLists(parentWeb.Id, xiLibraryOnly),
 					(ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving lists failed."), null);
 		}
 
@@ -207,9 +208,8 @@ namespace ObteZo.ModuleRecovery.Services
 
 		public TaskResult SaveFileToDisk(SaveToDiskTaskInfo saveToDiskTask)
 		{
-			// Returns default(TaskResult), which is null for a reference type, when the call is
-			// skipped by the guard. Callers must handle that result.
-			return DoAsyncGuardedOperation(() => ECM360DataServiceProxy.SaveFileToDisk(saveToDiskTask.ObjectId, saveToDiskTask.ParentObjectId, saveToDiskTask.TargetLocation), default(TaskResult));
+			// Returns default(TaskResult), which is Error, when the call is skipped by the guard.
+			return DoAsyncGuardedOperation(() => ECM360DataServiceProxy.SaveFileToDisk(saveToDiskTask.ParentWebSiteId, saveToDiskTask.Url, saveToDiskTask.Folder, saveToDiskTask.Version.Version), default(TaskResult));
 		}
 
 		public TaskResult RestoreSiteCollection(RestoreTaskInfo restoreTask)
@@ -217,7 +217,7 @@ namespace ObteZo.ModuleRecovery.Services
 			return DoAsyncGuardedOperation(() => ECM360DataServiceProxy.RestoreSiteCollection(
 				restoreTask.ObjectId,
 				restoreTask.ParentWebSiteId,
-				restoreTask.TargetLocation,
+				GetFullRelativeUrlPath(restoreTask),
 				restoreTask.OverwriteIfPresent, restoreTask.MaintainInContainerNav, restoreTask.MaintainAtSourceLocation), default(TaskResult));
 		}
 
@@ -269,6 +269,7 @@ namespace ObteZo.ModuleRecovery.Services
 		{
 			return DoAsyncGuardedOperation(() => ECM360DataServiceProxy.RestoreListItem(
 				restoreTask.ObjectId,
+				restoreTask.ListId,
 				restoreTask.ParentWebSiteId,
 				restoreTask.TargetLocation,
 				restoreTask.OverwriteIfPresent,
@@ -303,6 +304,50 @@ namespace ObteZo.ModuleRecovery.Services
 			return DoAsyncGuardedOperation(() => isFolder
 													? (SharePointObject[])ECM360DataServiceProxy.GetListsAndFolders(listItemId, true)
 													: ECM360DataServiceProxy.GetListsAndFolders(listItemId, false));
+		}
+
+		/// <summary>
+		/// Asks the service whether the targets already hold the objects, by the first task's
+		/// type as the restore run does: site collections and lists at their full target URL,
+		/// webs at their new URL under the target, items in the target folder.
+		/// </summary>
+		public bool CheckObjectExists(IEnumerable<RestoreTaskInfo> restoreTasks)
+		{
+			RestoreTaskInfo[] tasks = restoreTasks.ToArray();
+			if (tasks.Length == 0)
+				return false;
+
+			Type objectType = tasks[0].ObjectType;
+			return DoAsyncGuardedOperation(() =>
+			{
+				if (objectType == typeof(SiteCollection))
+					return ECM360DataServiceProxy.CheckExistSiteCollection(tasks.Select(GetFullRelativeUrlPath).ToArray());
+				if (objectType == typeof(WebSite))
+					return ECM360DataServiceProxy.CheckExistWebSite(tasks.Select(GetLastSegment).ToArray());
+				if (objectType == typeof(List))
+					return ECM360DataServiceProxy.CheckExistList(tasks.Select(GetFullRelativeUrlPath).ToArray());
+				return ECM360DataServiceProxy.CheckExistListItem(tasks.Select(t => new TaskRequest
+																		{
+																			ObjectId = t.ObjectId,
+																			ParentObjectId = t.ParentObjectId,
+																			ParentWebSiteId = t.ParentWebSiteId,
+																			ParentUrl = t.ParentUrl,
+																			TargetUrl = t.TargetLocation
+																		}).ToArray());
+			}, (ex) => Singleton<Logger>.Instance.LogException(ex, "Checking restore targets failed."), false);
+		}
+
+		/// <summary>
+		/// Asks the service to stop the query with this correlation id. Not guarded, so it runs
+		/// while the query it cancels is still going.
+		/// </summary>
+		public void CancelOperation(Guid operationId)
+		{
+			DoSyncGuardedOperation(() =>
+			{
+				ECM360DataServiceProxy.CancelOperation(operationId);
+				return true;
+			}, (ex) => Singleton<Logger>.Instance.LogException(ex, "Cancelling operation failed."), false);
 		}
 
 		#endregion

@@ -334,14 +334,14 @@ namespace ObteZo.ModuleRecovery.ViewModel
             {
                 switch (taskInfoItem.TaskStatus)
                 {
-                    case TaskStatus.InProgress:
+                    case TaskStatus.Progress:
                         if (isError)
                         {
-                            taskInfoItem.TaskStatus = TaskStatus.Failed;
+                            taskInfoItem.TaskStatus = TaskStatus.Error;
                         }
                         break;
                     case TaskStatus.Waiting:
-                        taskInfoItem.TaskStatus = TaskStatus.NotPerformed;
+                        taskInfoItem.TaskStatus = TaskStatus.Canceled;
                         break;
                 }
             }
@@ -714,19 +714,20 @@ namespace ObteZo.ModuleRecovery.ViewModel
                 .ObserveOnDispatcher();
 
             bool isGotError = false;
-            // Each OnNext reports the result of the task at taskIndex, in task-list order. Waiting
-            // and Cancel both mark that task Failed, and any other result leaves its status
+            // Each OnNext reports the result of the task at taskIndex, in task-list order. Error
+            // and Canceled both mark that task Failed, and any other result leaves its status
             // unchanged. After handling a result, the next task is marked InProgress.
             var operationObserver = Observer.Create<TaskResult>(r =>
             {
                 switch (r)
                 {
-                    case TaskResult.Success:
-                        ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Complete;
+                    case TaskResult.Completed:
+                    case TaskResult.CompletedWithWarnings:
+                        ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Completed;
                         break;
-                    case TaskResult.Waiting:
-                    case TaskResult.Cancel:
-                        ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Failed;
+                    case TaskResult.Error:
+                    case TaskResult.Canceled:
+                        ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Error;
                         isGotError = true;
                         break;
                 }
@@ -741,7 +742,7 @@ namespace ObteZo.ModuleRecovery.ViewModel
                     }
                     TaskInfoItem nextTask = ProgressInfoControl.CurrentInstance.TaskList[taskIndex];
                     ProgressInfoControl.CurrentInstance.CurrentTask = nextTask.TaskName;
-                    nextTask.TaskStatus = TaskStatus.InProgress;
+                    nextTask.TaskStatus = TaskStatus.Progress;
                 }
 
                 // Progress is based on completed tasks using integer division. For example, 2 of 3
@@ -751,7 +752,7 @@ namespace ObteZo.ModuleRecovery.ViewModel
                 ex =>
                 {
                     // taskIndex still points at the task that was running when the error arrived.
-                    ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Failed;
+                    ProgressInfoControl.CurrentInstance.TaskList[taskIndex].TaskStatus = TaskStatus.Error;
                     // A service fault carries its own message in Detail. Any other exception uses
                     // its Message.
                     var fault = ex as FaultException<SharePointExceptionData>;
@@ -829,7 +830,7 @@ namespace ObteZo.ModuleRecovery.ViewModel
 
             // The first task starts as InProgress, and the observer then moves this marker forward
             // one task per result.
-            ProgressInfoControl.CurrentInstance.TaskList[0].TaskStatus = TaskStatus.InProgress;
+            ProgressInfoControl.CurrentInstance.TaskList[0].TaskStatus = TaskStatus.Progress;
             ProgressInfoControl.CurrentInstance.CurrentTask = ProgressInfoControl.CurrentInstance.TaskList[0].TaskName;
             ProgressInfoControl.CurrentInstance.JobCompleted = false;
             ProgressInfoControl.CurrentInstance.IsLastTask = false;

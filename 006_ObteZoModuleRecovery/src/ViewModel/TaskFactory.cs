@@ -91,7 +91,7 @@ namespace ObteZo.ModuleRecovery.ViewModel
                         TaskResult result = InvokeRestoreOperation(sourceType, task);
                         // Any restore result other than success or partial success is turned into
                         // an error. That ends the queue and is reported through OnError.
-                        if (result == TaskResult.Success || result == TaskResult.PartialSuccess)
+                        if (result == TaskResult.Completed || result == TaskResult.CompletedWithWarnings)
                         {
                             taskObserver.OnNext(result);
                         }

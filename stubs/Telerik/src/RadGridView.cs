@@ -25,6 +25,8 @@ namespace Telerik.Windows.Controls
     public class RadGridView : Border
     {
         private readonly DataGrid m_Grid;
+        private readonly GridViewColumnCollection m_Columns;
+        private readonly FilterDescriptorCollection m_FilterDescriptors;
 
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
             "ItemsSource", typeof(IEnumerable), typeof(RadGridView),
@@ -40,10 +42,10 @@ namespace Telerik.Windows.Controls
                 SelectionMode = DataGridSelectionMode.Extended,
                 SelectionUnit = DataGridSelectionUnit.FullRow
             };
-            Columns = new GridViewColumnCollection(this);
-            Columns.CollectionChanged += OnColumnsChanged;
-            FilterDescriptors = new FilterDescriptorCollection();
-            FilterDescriptors.Changed += (s, e) => m_Grid.Items.Refresh();
+            m_Columns = new GridViewColumnCollection(this);
+            m_Columns.CollectionChanged += OnColumnsChanged;
+            m_FilterDescriptors = new FilterDescriptorCollection();
+            m_FilterDescriptors.Changed += (s, e) => m_Grid.Items.Refresh();
             m_Grid.SelectionChanged += OnGridSelectionChanged;
             Child = m_Grid;
         }
@@ -54,9 +56,15 @@ namespace Telerik.Windows.Controls
             set { SetValue(ItemsSourceProperty, value); }
         }
 
-        public GridViewColumnCollection Columns { get; private set; }
+        public GridViewColumnCollection Columns
+        {
+            get { return m_Columns; }
+        }
 
-        public FilterDescriptorCollection FilterDescriptors { get; private set; }
+        public FilterDescriptorCollection FilterDescriptors
+        {
+            get { return m_FilterDescriptors; }
+        }
 
         public DataGridSelectionMode SelectionMode
         {
@@ -151,7 +159,7 @@ namespace Telerik.Windows.Controls
     /// <summary>
     /// A column shown through its CellTemplate, with a header and a filter descriptor.
     /// </summary>
-    public class GridViewColumn
+    public class GridViewColumn : DependencyObject
     {
         private Type m_FilterMemberType;
 

@@ -255,10 +255,10 @@ namespace ObteZo.ModuleRecovery.ViewModel.Shim
 
                         if (typeof(TObject) == typeof(ListItem))
                         {
-                            //The status partial signifies there are more items we could not fetch due to our maxium item threshold
-                            CanLoadMoreData = ListItemQueryState.Result == TaskResult.Partial && Settings.Default.IsPagingEnabled;
+                            //The status MoreData signifies there are more items we could not fetch due to our maxium item threshold
+                            CanLoadMoreData = ListItemQueryState.Result == TaskResult.MoreData && Settings.Default.IsPagingEnabled;
 
-                            if (ListItemQueryState.Result == TaskResult.Partial && !Settings.Default.IsPagingEnabled)
+                            if (ListItemQueryState.Result == TaskResult.MoreData && !Settings.Default.IsPagingEnabled)
                             {
                                 DialogService.ShowInformationDialog(String.Format(MessageResource.NotAllItemsLoaded, Settings.Default.PageSize));
                             }

@@ -222,11 +222,11 @@ namespace ObteZo.ModuleRecovery.ViewModel.SourceViewModel
                 // Each response replaces the full data set rather than adding to it.
                 FullData.Clear();
                 FullData.AddRange(result);
-                ApplyFilterByParent();
-                // SuccessWithWarning means more items remain. They are paged in only when paging
+                ApplyFilterByParent(null);
+                // MoreData means more items remain. They are paged in only when paging
                 // is enabled; otherwise the user is told that not all items loaded.
-                CanLoadMoreData = ListItemQueryState.Result == SharePoint.Contract.Data.TaskResult.SuccessWithWarning && Settings.Default.IsPagingEnabled;
-                if (ListItemQueryState.Result == SharePoint.Contract.Data.TaskResult.SuccessWithWarning && !Settings.Default.IsPagingEnabled)
+                CanLoadMoreData = ListItemQueryState.Result == SharePoint.Contract.Data.TaskResult.MoreData && Settings.Default.IsPagingEnabled;
+                if (ListItemQueryState.Result == SharePoint.Contract.Data.TaskResult.MoreData && !Settings.Default.IsPagingEnabled)
                 {
                     DialogService.ShowInformationDialog(string.Format(MessageResource.NotAllItemsLoaded, Settings.Default.PageSize));
                 }

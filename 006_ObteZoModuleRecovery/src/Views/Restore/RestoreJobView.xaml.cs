@@ -13,6 +13,20 @@ namespace ObteZo.ModuleRecovery.Views.Restore
         {
             InitializeComponent();
             Loaded += LoadedEventHandler;
+            var viewModel = new ViewModel.Restore.RestoreJobViewModel();
+            DataContext = viewModel;
+            Loaded += viewModel.OnViewLoaded;
+            Closing += viewModel.OnViewClosing;
+        }
+
+        /// <summary>
+        /// Completes the configuration, then closes the dialog with the result the closing handler
+        /// reports.
+        /// </summary>
+        private void RestoreButton_Click(object xiSender, RoutedEventArgs xiEventArgs)
+        {
+            ((ViewModel.Restore.RestoreJobViewModel)DataContext).CompleteConfigurationCommand.Execute(null);
+            DialogResult = true;
         }
 
         /// <summary>

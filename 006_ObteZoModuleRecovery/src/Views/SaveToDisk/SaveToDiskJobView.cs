@@ -12,6 +12,9 @@ namespace ObteZo.ModuleRecovery.Views.SaveToDisk
         public SaveToDiskJobView()
         {
             InitializeComponent();
+            var viewModel = new ViewModel.SaveToDisk.SaveToDiskJobViewModel();
+            DataContext = viewModel;
+            Loaded += viewModel.OnViewLoaded;
             // The icon is set on Loaded. The current Icon is passed in as the value to fall back
             // on.
             Loaded += (xiSender, xiEventArgs) =>

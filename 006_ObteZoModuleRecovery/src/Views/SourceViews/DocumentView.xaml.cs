@@ -39,5 +39,24 @@ namespace ObteZo.ModuleRecovery.Views.SourceViews
         {
             DomainHelper.RestoreDefaultFilterOperations(DataGridView);
         }
+
+        /// <summary>
+        /// Hands the grid's selection changes to the view model, which keeps the selected source
+        /// objects.
+        /// </summary>
+        private void DataGridView_SelectionChanged(object xiSender, Telerik.Windows.Controls.SelectionChangeEventArgs xiEventArgs)
+        {
+            ((ViewModel.SourceViewModel.DocumentViewModel)DataContext).OnSelectedObjectsChanged(xiSender, xiEventArgs);
+        }
+
+        private void SearchBox_GotFocus(object xiSender, RoutedEventArgs xiEventArgs)
+        {
+            ((ViewModel.SourceViewModel.DocumentViewModel)DataContext).OnTextBoxGotFocus(xiSender, xiEventArgs);
+        }
+
+        private void SearchBox_LostFocus(object xiSender, RoutedEventArgs xiEventArgs)
+        {
+            ((ViewModel.SourceViewModel.DocumentViewModel)DataContext).OnTextBoxLostFocus(xiSender, xiEventArgs);
+        }
     }
 }

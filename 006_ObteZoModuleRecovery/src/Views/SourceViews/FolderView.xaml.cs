@@ -20,5 +20,14 @@ namespace ObteZo.ModuleRecovery.Views.SourceViews
             // time the view is shown again.
             Loaded += (xiSender, xiEventArgs) => DomainHelper.RestoreDefaultFilterOperations(DataGridView);
         }
+
+        /// <summary>
+        /// Hands the grid's selection changes to the view model, which keeps the selected source
+        /// objects.
+        /// </summary>
+        private void DataGridView_SelectionChanged(object xiSender, Telerik.Windows.Controls.SelectionChangeEventArgs xiEventArgs)
+        {
+            ((ViewModel.SourceViewModel.FolderViewModel)DataContext).OnSelectedObjectsChanged(xiSender, xiEventArgs);
+        }
     }
 }

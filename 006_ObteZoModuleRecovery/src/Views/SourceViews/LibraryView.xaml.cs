@@ -24,5 +24,14 @@ namespace ObteZo.ModuleRecovery.Views.SourceViews
         {
             DomainHelper.RestoreDefaultFilterOperations(DataGridView);
         }
+
+        /// <summary>
+        /// Hands the grid's selection changes to the view model, which keeps the selected source
+        /// objects.
+        /// </summary>
+        private void DataGridView_SelectionChanged(object xiSender, Telerik.Windows.Controls.SelectionChangeEventArgs xiEventArgs)
+        {
+            ((ViewModel.SourceViewModel.LibraryViewModel)DataContext).OnSelectedObjectsChanged(xiSender, xiEventArgs);
+        }
     }
 }
