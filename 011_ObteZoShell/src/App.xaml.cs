@@ -186,7 +186,7 @@ namespace ObteZo.Shell
         {
             // Checked before any logging or instance guard work, so a non-administrator run ends
             // without touching either.
-            if (!Tools.IsUserAdministrator())
+            if (!Framework.Security.Tools.IsUserAdministrator())
             {
                 MessageBox.Show(MessageResource.PermissionRequired, MessageResource.UnableInitializeApplicationCaption, MessageBoxButton.OK);
 
@@ -226,7 +226,7 @@ namespace ObteZo.Shell
                 return;
             }
 
-            Singleton<Logger>.Instance.LogTrace(Singleton<StringManager>.Instance.GetString("InstanceAlreadyExistText"));
+            Singleton<Logger>.Instance.LogTrace(MessageResource.InstanceAlreadyExistText);
 
             Process currentProcess = Process.GetCurrentProcess();
             Process[] processes = Process.GetProcessesByName(currentProcess.ProcessName);
@@ -713,7 +713,7 @@ namespace ObteZo.Shell
 
                 Smo.DetachDatabase(
                     sqlConnectionStringBuilder.DataSource,
-                    sqlConnectionStringBuilder.IntegratedSecurity ? SmoAuthenticationMode.Windows : SmoAuthenticationMode.SqlServer,
+                    sqlConnectionStringBuilder.IntegratedSecurity ? SmoAuthenticationMode.WindowsAuthentication : SmoAuthenticationMode.SqlServerAuthentication,
                     sqlConnectionStringBuilder.UserID,
                     sqlConnectionStringBuilder.Password,
                     sqlConnectionStringBuilder.InitialCatalog);
