@@ -104,7 +104,7 @@ namespace Microsoft.SharePoint.Administration
         public SPSiteCollection Sites { get { return new SPSiteCollection(Element.Elements("ContentDatabase"), this); } }
         public IEnumerable<SPContentDatabase> ContentDatabases { get { return Element.Elements("ContentDatabase").Select(SPContentDatabase.For).ToList(); } }
         public SPPrefixCollection Prefixes { get { return new SPPrefixCollection(Element.Elements("Prefix")); } }
-        public IEnumerable<SPJobDefinition> JobDefinitions { get { return Element.Elements("JobDefinition").Select(j => new SPJobDefinition(this, j)).ToList(); } }
+        public SPJobDefinitionCollection JobDefinitions { get { return new SPJobDefinitionCollection(Element.Elements("JobDefinition").Select(j => new SPJobDefinition(this, j))); } }
 
         public IEnumerable<SPJobHistory> JobHistoryEntries
         {
@@ -323,6 +323,17 @@ namespace Microsoft.SharePoint.Administration
 
         public string Name { get; private set; }
         public SPPrefixType PrefixType { get; private set; }
+    }
+
+    public class SPJobDefinitionCollection : IEnumerable<SPJobDefinition>
+    {
+        private readonly List<SPJobDefinition> m_Jobs;
+
+        internal SPJobDefinitionCollection(IEnumerable<SPJobDefinition> jobs) { m_Jobs = jobs.ToList(); }
+
+        public IEnumerator<SPJobDefinition> GetEnumerator() { return m_Jobs.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>

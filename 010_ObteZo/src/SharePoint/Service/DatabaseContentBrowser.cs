@@ -23,7 +23,7 @@ namespace ObteZo.SharePoint.Service
         internal static void QueryCancelOperation(Guid xiOperationId)
         {
             // Cancellation works by taking the operation id out of the pending set. Every paging
-            // loop checks that set under this lock and stops with TaskResult.Cancel once the id is
+            // loop checks that set under this lock and stops with TaskResult.Canceled once the id is
             // gone. An id that is not pending is ignored. A cancel that arrives before the
             // operation registers its id is lost, because the operation adds the id when it
             // starts.
@@ -796,7 +796,7 @@ namespace ObteZo.SharePoint.Service
                             {
                                 if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                 {
-                                    xioListItemQueryState.Result = TaskResult.Cancel;
+                                    xioListItemQueryState.Result = TaskResult.Canceled;
                                     // This break leaves the site collection loop, so the remaining
                                     // site collections are not scanned.
                                     break;
@@ -831,7 +831,7 @@ namespace ObteZo.SharePoint.Service
                                     {
                                         if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                         {
-                                            xioListItemQueryState.Result = TaskResult.Cancel;
+                                            xioListItemQueryState.Result = TaskResult.Canceled;
                                             break;
                                         }
                                     }
@@ -948,7 +948,7 @@ namespace ObteZo.SharePoint.Service
                             {
                                 if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                 {
-                                    xioListItemQueryState.Result = TaskResult.Cancel;
+                                    xioListItemQueryState.Result = TaskResult.Canceled;
                                     break;
                                 }
                             }
@@ -980,7 +980,7 @@ namespace ObteZo.SharePoint.Service
                                     {
                                         if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                         {
-                                            xioListItemQueryState.Result = TaskResult.Cancel;
+                                            xioListItemQueryState.Result = TaskResult.Canceled;
                                             break;
                                         }
                                     }
@@ -1006,9 +1006,9 @@ namespace ObteZo.SharePoint.Service
                                     finally
                                     {
                                         // more web sites remain, so continue reading
-                                        if(xioListItemQueryState.Result != TaskResult.Cancel && xioListItemQueryState.Result == TaskResult.Success && i < end - 1)
+                                        if(xioListItemQueryState.Result != TaskResult.Canceled && xioListItemQueryState.Result == TaskResult.Completed && i < end - 1)
                                         {
-                                            xioListItemQueryState.Result = TaskResult.ReadNext;
+                                            xioListItemQueryState.Result = TaskResult.MoreData;
                                         }
 
                                         if(webSite != null)
@@ -1021,9 +1021,9 @@ namespace ObteZo.SharePoint.Service
                             finally
                             {
                                 // more site collections remain, so continue reading
-                                if(xioListItemQueryState.Result != TaskResult.Cancel && xioListItemQueryState.Result == TaskResult.Success && siteCollectionIndex < siteCollections.Count)
+                                if(xioListItemQueryState.Result != TaskResult.Canceled && xioListItemQueryState.Result == TaskResult.Completed && siteCollectionIndex < siteCollections.Count)
                                 {
-                                    xioListItemQueryState.Result = TaskResult.ReadNext;
+                                    xioListItemQueryState.Result = TaskResult.MoreData;
                                 }
 
                                 siteCollection.Dispose();
@@ -1036,7 +1036,7 @@ namespace ObteZo.SharePoint.Service
                         }
 
                         // When the run is cancelled, the items collected so far are still
-                        // returned, and Result is set to Cancel.
+                        // returned, and Result is set to Canceled.
                         listItems = items.ToArray();
                     });
                 }
@@ -1079,7 +1079,7 @@ namespace ObteZo.SharePoint.Service
                 {
                     if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                     {
-                        xioListItemQueryState.Result = TaskResult.Cancel;
+                        xioListItemQueryState.Result = TaskResult.Canceled;
                         break;
                     }
                 }
@@ -1111,26 +1111,26 @@ namespace ObteZo.SharePoint.Service
                     {
                         if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                         {
-                            xioListItemQueryState.Result = TaskResult.Cancel;
+                            xioListItemQueryState.Result = TaskResult.Canceled;
                             break;
                         }
                     }
 
                     // The same list is paged repeatedly, each pass continuing from the stored
-                    // position, until the page is full or the list reports Success.
+                    // position, until the page is full or the list reports Completed.
                     QueryListItems(xioListItemQueryState, xiWebSite, list, xiQueryType, xiWebAppUrl, xiSiteUrl, xioListItems, xiRecursive, null);
                 }
-                while(xioListItems.Count < xioListItemQueryState.PageSize && xioListItemQueryState.Result == TaskResult.ReadNext);
+                while(xioListItems.Count < xioListItemQueryState.PageSize && xioListItemQueryState.Result == TaskResult.MoreData);
 
                 // Once the page is full, no later list is touched. If this list finished but more
-                // lists remain, Success is changed to ReadNext so the next call resumes after it.
+                // lists remain, Completed is changed to MoreData so the next call resumes after it.
                 if(xioListItems.Count >= xioListItemQueryState.PageSize) // the requested size is reached
                 {
-                    if(xioListItemQueryState.Result != TaskResult.Cancel && xioListItemQueryState.Result == TaskResult.Success)
+                    if(xioListItemQueryState.Result != TaskResult.Canceled && xioListItemQueryState.Result == TaskResult.Completed)
                     {
                         if(listIndex < lists.Count)
                         {
-                            xioListItemQueryState.Result = TaskResult.ReadNext;
+                            xioListItemQueryState.Result = TaskResult.MoreData;
                         }
                     }
 
@@ -1211,7 +1211,7 @@ namespace ObteZo.SharePoint.Service
                                 {
                                     if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                     {
-                                        xioListItemQueryState.Result = TaskResult.Cancel;
+                                        xioListItemQueryState.Result = TaskResult.Canceled;
                                         break;
                                     }
                                 }
@@ -1241,12 +1241,12 @@ namespace ObteZo.SharePoint.Service
                         xioListItemQueryState.EndOfList = items.ListItemCollectionPosition == null;
                         xioListItemQueryState.CollectionPosition = items.ListItemCollectionPosition != null ? items.ListItemCollectionPosition.PagingInfo : string.Empty;
                         // A cancel seen during the item loop is not overwritten. Otherwise
-                        // ReadNext means this list has more rows beyond this page.
-                        if(xioListItemQueryState.Result != TaskResult.Cancel)
+                        // MoreData means this list has more rows beyond this page.
+                        if(xioListItemQueryState.Result != TaskResult.Canceled)
                         {
                             xioListItemQueryState.Result = items.ListItemCollectionPosition != null
-                                                               ? TaskResult.ReadNext
-                                                               : TaskResult.Success;
+                                                               ? TaskResult.MoreData
+                                                               : TaskResult.Completed;
                         }
                     }
                 }
@@ -1292,7 +1292,7 @@ namespace ObteZo.SharePoint.Service
                     {
                         if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                         {
-                            xioListItemQueryState.Result = TaskResult.Cancel;
+                            xioListItemQueryState.Result = TaskResult.Canceled;
                             break;
                         }
                     }
@@ -1318,13 +1318,13 @@ namespace ObteZo.SharePoint.Service
                 }
 
                 // If the recorded web is not in this collection, reading restarts at index 0 and
-                // Result becomes Success, unless the search was cancelled.
+                // Result becomes Completed, unless the search was cancelled.
                 if(i == j)
                 {
                     i = 0;
-                    if(xioListItemQueryState.Result != TaskResult.Cancel)
+                    if(xioListItemQueryState.Result != TaskResult.Canceled)
                     {
-                        xioListItemQueryState.Result = TaskResult.Success;
+                        xioListItemQueryState.Result = TaskResult.Completed;
                     }
                 }
 

@@ -377,12 +377,12 @@ namespace ObteZo.SharePoint.Service
 		
 		/// <summary>
 		/// Writes one document from the backup, at the requested version or the current file if no
-		/// version matches, into xiFolder under its own file name. The result is always Partial,
+		/// version matches, into xiFolder under its own file name. The result is always MoreData,
 		/// because nothing in this method changes it.
 		/// </summary>
 		public static TaskResult SaveFilesToDiskFromContentDatabase(String xiConnectionString, Guid xiWeSiteId, String xiListItemUrl, String xiFolder, String xiVersionLabel)
 		{
-			TaskResult backupResult = TaskResult.Partial;
+			TaskResult backupResult = TaskResult.MoreData;
 			var accessDeniedPropertyValue = SPSecurity.CatchAccessDeniedException;
 			try
 			{
@@ -786,7 +786,7 @@ namespace ObteZo.SharePoint.Service
 															}
 															if (testListItem != null)
 															{
-																SPFile targetFile = DomainHelper.GetCorrelatedListItem(sourceWebSite, req.TargetUrl, testListItem);
+																SPListItem targetFile = DomainHelper.GetCorrelatedListItem(sourceWebSite, req.TargetUrl, testListItem);
 																listItemExists = targetFile != null;
 																if (listItemExists)
 																{

@@ -36,7 +36,7 @@ namespace ObteZo.SharePoint.Service {
       TaskResult result = TaskResult.Error;
       try {
         RecoveryManager.RestoreSiteCollectionFromContentDatabase( m_ConnectionString, sourceSiteCollectionId, targetUrl );
-        result = TaskResult.Success;
+        result = TaskResult.Completed;
       }
       catch ( KeyNotFoundException ex ) {
         DomainHelper.ThrowFaultException( ex, string.Format( MessageResource.ConnectionStringWrongFormat_1, m_ConnectionString ) );
@@ -52,7 +52,7 @@ namespace ObteZo.SharePoint.Service {
         {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring Site Collection [{0}] into Web Application [{1}] failed. {2}",
                                                           sourceSiteCollectionId.ToString().ToUpper(), targetUrl, MessageResource.ErrorMessageFailureDueToBLOBStorage ) } );
-          result = TaskResult.WarningBLOBExists;
+          result = TaskResult.CompletedWithWarnings;
         }
         else {
           DomainHelper.ThrowFaultException( ex );
@@ -75,7 +75,7 @@ namespace ObteZo.SharePoint.Service {
       TaskResult result = TaskResult.Error;
       try {
         RecoveryManager.RestoreWebSiteFromContentDatabase( m_ConnectionString, sourceWeSiteId, targetUrl );
-        result = TaskResult.Success;
+        result = TaskResult.Completed;
       }
       catch ( KeyNotFoundException ex ) {
         DomainHelper.ThrowFaultException( ex, string.Format( MessageResource.ConnectionStringWrongFormat_1, m_ConnectionString ) );
@@ -90,7 +90,7 @@ namespace ObteZo.SharePoint.Service {
         if ( ex.ErrorCode == Convert.ToInt32( "0x80131600", 16 ) ) //Site content cannot be restored because BLOB storage is enabled for your site. Contact your server administrator.
         {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring Web Site [{0}] failed. {1}", sourceWeSiteId.ToString().ToUpper(), MessageResource.ErrorMessageFailureDueToBLOBStorage ) } );
-          result = TaskResult.WarningBLOBExists;
+          result = TaskResult.CompletedWithWarnings;
         }
         else {
           DomainHelper.ThrowFaultException( ex );
@@ -114,7 +114,7 @@ namespace ObteZo.SharePoint.Service {
       TaskResult result = TaskResult.Error;
       try {
         RecoveryManager.RestoreListFromContentDatabase( m_ConnectionString, sourceListId, sourceWeSiteId, targetWebSiteUrl );
-        result = TaskResult.Success;
+        result = TaskResult.Completed;
       }
       catch ( KeyNotFoundException ex ) {
         DomainHelper.ThrowFaultException( ex, string.Format( MessageResource.ConnectionStringWrongFormat_1, m_ConnectionString ) );
@@ -130,7 +130,7 @@ namespace ObteZo.SharePoint.Service {
         {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring List [{0}] into [{1}:{2}] failed. {3}",
                                                           sourceListId.ToString().ToUpper(), sourceWeSiteId.ToString().ToUpper(), targetWebSiteUrl, MessageResource.ErrorMessageFailureDueToBLOBStorage) } );
-          result = TaskResult.WarningBLOBExists;
+          result = TaskResult.CompletedWithWarnings;
         }
         else {
           DomainHelper.ThrowFaultException( ex );
@@ -158,7 +158,7 @@ namespace ObteZo.SharePoint.Service {
       TaskResult result = TaskResult.Error;
       try {
         RecoveryManager.RestoreListItemFromContentDatabase( m_ConnectionString, sourceListItemId, sourceListId, sourceWeSiteId, targetWebSiteUrl );
-        result = TaskResult.Success;
+        result = TaskResult.Completed;
       }
       catch ( KeyNotFoundException ex ) {
         DomainHelper.ThrowFaultException( ex, string.Format( MessageResource.ConnectionStringWrongFormat_1, m_ConnectionString ) );
@@ -174,7 +174,7 @@ namespace ObteZo.SharePoint.Service {
         {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring List Item [{0}] into [{1}:{2}] failed. {3}",
                                                           sourceListItemId.ToString().ToUpper(), sourceWeSiteId.ToString().ToUpper(), targetWebSiteUrl, MessageResource.ErrorMessageFailureDueToBLOBStorage) } );
-          result = TaskResult.WarningBLOBExists;
+          result = TaskResult.CompletedWithWarnings;
         }
         else {
           DomainHelper.ThrowFaultException( ex );
@@ -353,17 +353,17 @@ namespace ObteZo.SharePoint.Service {
         DomainHelper.ThrowFaultException( string.Format( MessageResource.ArgumentNullException_1, "versionLabel" ) );
       }
 
-      TaskResult result = TaskResult.WarningBLOBExists;
+      TaskResult result = TaskResult.CompletedWithWarnings;
       try {
         RecoveryManager.SaveFilesToDiskFromContentDatabase( m_ConnectionString, xiWeSiteId, xiListItemUrl, xiFolder, xiVersionLabel );
-        result = TaskResult.Success;
+        result = TaskResult.Completed;
       }
       catch ( Microsoft.SharePoint.SPException ex ) {
         if ( ex.ErrorCode == Convert.ToInt32( "0x80131600", 16 ) ) //Site content cannot be restored because BLOB storage is enabled for your site. Contact your server administrator.
         {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring Document [{0}] to disk, version {1} failed. {2}",
                                                           xiListItemUrl.ToUpper(), xiVersionLabel, MessageResource.ErrorMessageFailureDueToBLOBStorage ) } );
-          result = TaskResult.WarningBLOBExists;
+          result = TaskResult.CompletedWithWarnings;
         }
         else {
           Singleton<Logger>.Instance.LogException( ex, new object[] { string.Format( "Restoring Document [{0}] to disk, version {1} failed.",

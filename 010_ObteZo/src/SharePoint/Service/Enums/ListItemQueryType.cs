@@ -22,6 +22,11 @@ namespace ObteZo.SharePoint.Service.Enums
     Folder = 0x00000004,
 
     /// <summary>
+    /// Query the items that carry a document (the documents search); the same query as Document
+    /// </summary>
+    DocumentAndListItem = Document,
+
+    /// <summary>
     /// Query all kinds of objects
     /// </summary>
     All = 0x0000000F

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ObteZo.SharePoint.Linq;
 
 namespace ObteZo.SharePoint.Service.Helpers
 {
