@@ -119,6 +119,11 @@ namespace ObteZo.ClientInfrastructure.Core
             return ReadState(xioListItemQueryState, Call(m_ContentDatabaseBrowser, c => c.GetAllListItems(xioListItemQueryState, xiLibraryOnly)));
         }
 
+        public ListItem[] GetFolders(ListItemQueryState xioListItemQueryState)
+        {
+            return ReadState(xioListItemQueryState, Call(m_ContentDatabaseBrowser, c => c.GetAllFolders(xioListItemQueryState)));
+        }
+
         public ListItem[] GetListItemsByFolder(ListItemQueryState xioListItemQueryState, Guid xiFolderId)
         {
             return ReadState(xioListItemQueryState, Call(m_ContentDatabaseBrowser, c => c.GetFolderChildren(xioListItemQueryState, xiFolderId)));

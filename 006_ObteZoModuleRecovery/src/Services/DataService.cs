@@ -181,10 +181,8 @@ namespace ObteZo.ModuleRecovery.Services
 
 		public ListItem[] GetFolders(ListItemQueryState xioListItemQueryState)
 		{
-			// Always passes false for the library-only flag, unlike GetListItems, which forwards
-			// the caller's value.
 			return DoSyncGuardedOperation(
-				() => ECM360DataServiceProxy.GetListItems(xioListItemQueryState, false), (ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving folders failed."), null);
+				() => ECM360DataServiceProxy.GetFolders(xioListItemQueryState), (ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving folders failed."), null);
 		}
 
 		public IObservable<ListItem[]> GetFolderChildrenAsync(ListItemQueryState xioListItemQueryState, Guid folderId)
