@@ -101,8 +101,9 @@ namespace ObteZo.ClientInfrastructure.Core
         }
 
         /// <summary>
-        /// Takes the source views out of the workspace region; the breadcrumb and the selection
-        /// made in them go too.
+        /// Takes the source views (those with a ViewModelBase, as ShowViewByUrlCommand shows them)
+        /// out of the workspace region, so what else is there shows again; the breadcrumb and the
+        /// selection made in them go too.
         /// </summary>
         protected virtual void UnloadView()
         {
@@ -110,7 +111,7 @@ namespace ObteZo.ClientInfrastructure.Core
             if (regionManager.Regions.ContainsRegionWithName(RegionNames.WorkspaceRegion))
             {
                 IRegion region = regionManager.Regions[RegionNames.WorkspaceRegion];
-                foreach (object view in region.Views.ToList())
+                foreach (object view in region.Views.Where(xiView => xiView is FrameworkElement && ((FrameworkElement)xiView).DataContext is ViewModelBase).ToList())
                 {
                     region.Remove(view);
                 }
