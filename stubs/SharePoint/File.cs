@@ -24,10 +24,11 @@ namespace Microsoft.SharePoint
 
         internal XElement Element { get { return m_Element; } }
 
-        private bool IsWebRoot { get { return m_Element.Name == "Web"; } }
+        /// <summary>A web's root folder, or a folder that is not there: neither is in a list.</summary>
+        private bool IsWebRoot { get { return m_Element == null || m_Element.Name == "Web"; } }
 
         public bool Exists { get { return StandIn.IsAttached(m_Element); } }
-        public string Name { get { return IsWebRoot ? string.Empty : StandIn.LeafName(m_Element); } }
+        public string Name { get { return m_Element == null ? m_Url.Split('/').Last() : IsWebRoot ? string.Empty : StandIn.LeafName(m_Element); } }
         public string Url { get { return m_Element == null ? m_Url : IsWebRoot ? string.Empty : StandIn.WebRelativeUrl(m_Element); } }
         public string ServerRelativeUrl { get { return StandIn.ServerRelativeUrl(m_Element); } }
         public Guid UniqueId { get { return m_Element.Name == "Folder" ? StandIn.Id(m_Element) : StandIn.Derived(m_Element, "rootFolder"); } }
