@@ -88,6 +88,8 @@ namespace ObteZo.SharePoint.Host
                             break;
                         }
                     }
+
+                    Singleton<Logger>.Instance.LogTrace(@"Parent application released its mutex or ended, exiting ...");
                 }
 
                 // Runs whether or not the parent was found, so remote administrator access is
@@ -165,7 +167,16 @@ namespace ObteZo.SharePoint.Host
 
                 // Identity is logged after Open because it reflects the process account the
                 // service now runs under.
-                DumpIdentityInformation();
+                try
+                {
+                    DumpIdentityInformation();
+                }
+                catch (NotImplementedException ex)
+                {
+                    // Mono implements no owner, user or impersonation level of an identity; that
+                    // stops the dump, not the hosting.
+                    Singleton<Logger>.Instance.LogWarning(@"Identity: {0}", ex.Message);
+                }
 
                 Singleton<Logger>.Instance.LogTrace(@"Recovery Service started.");
             }
@@ -381,6 +392,9 @@ namespace ObteZo.SharePoint.Host
                 Singleton<Logger>.Instance.LogTrace(@"        Binding:          " + ((xiServiceEndpoint.Binding != null) ? xiServiceEndpoint.Binding.Name : string.Empty));
                 Singleton<Logger>.Instance.LogTrace(@"        Contract:         " + ((xiServiceEndpoint.Contract != null) ? xiServiceEndpoint.Contract.Name : string.Empty));
             }
+
+            // Metadata is published by a behavior, not an endpoint, so its address is logged apart.
+            Singleton<Logger>.Instance.LogTrace(@"    Metadata (HTTP GET):  " + ServiceHost.Description.Behaviors.Find<System.ServiceModel.Description.ServiceMetadataBehavior>().HttpGetUrl);
         }
 
         private static void DumpIdentityInformation()

@@ -1,3 +1,4 @@
+using ObteZo.Framework;
 using ObteZo.SharePoint.Service;
 using ObteZo.SharePoint.Contract.ServiceContracts;
 
@@ -24,6 +25,8 @@ namespace ObteZo.SharePoint.Host
                     // farm rights; nothing is changed when no content service is available.
                     xlContentService.RemoteAdministratorAccessDenied = xiIsDenied;
                     xlContentService.Update();
+
+                    Singleton<Logger>.Instance.LogTrace(@"Remote administrator access denied: " + xiIsDenied);
                 }
             });
         }
