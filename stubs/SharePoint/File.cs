@@ -30,7 +30,8 @@ namespace Microsoft.SharePoint
         public bool Exists { get { return StandIn.IsAttached(m_Element); } }
         public string Name { get { return m_Element == null ? m_Url.Split('/').Last() : IsWebRoot ? string.Empty : StandIn.LeafName(m_Element); } }
         public string Url { get { return m_Element == null ? m_Url : IsWebRoot ? string.Empty : StandIn.WebRelativeUrl(m_Element); } }
-        public string ServerRelativeUrl { get { return StandIn.ServerRelativeUrl(m_Element); } }
+        /// <summary>A web's root folder ends with "/", so a web-relative URL can follow it directly.</summary>
+        public string ServerRelativeUrl { get { string url = StandIn.ServerRelativeUrl(m_Element); return IsWebRoot && !url.EndsWith("/") ? url + "/" : url; } }
         public Guid UniqueId { get { return m_Element.Name == "Folder" ? StandIn.Id(m_Element) : StandIn.Derived(m_Element, "rootFolder"); } }
         public Guid ParentListId { get { return IsWebRoot ? Guid.Empty : StandIn.Id(StandIn.ListOf(m_Element)); } }
         public SPWeb ParentWeb { get { return new SPWeb(StandIn.WebOf(m_Element)); } }

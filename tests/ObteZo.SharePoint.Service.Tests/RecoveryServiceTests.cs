@@ -400,12 +400,12 @@ namespace ObteZo.SharePoint.Service.Tests
             Directory.CreateDirectory(current);
             Directory.CreateDirectory(first);
 
-            Assert.Equal(TaskResult.Completed, m_Service.SaveFilesToDisk(RootWeb, "/Shared Documents/Reports/summary.txt", current, "2.0"));
-            Assert.Equal(TaskResult.Completed, m_Service.SaveFilesToDisk(RootWeb, "/Shared Documents/Reports/summary.txt", first, "1.0"));
+            Assert.Equal(TaskResult.Completed, m_Service.SaveFilesToDisk(RootWeb, "Shared Documents/Reports/summary.txt", current, "2.0"));
+            Assert.Equal(TaskResult.Completed, m_Service.SaveFilesToDisk(RootWeb, "Shared Documents/Reports/summary.txt", first, "1.0"));
 
             Assert.Equal("Second summary", File.ReadAllText(Path.Combine(current, "summary.txt")));
             Assert.Equal("First summary", File.ReadAllText(Path.Combine(first, "summary.txt")));
-            Assert.Equal(TaskResult.Error, m_Service.SaveFilesToDisk(RootWeb, "/Shared Documents/missing.txt", first, "1.0"));
+            Assert.Equal(TaskResult.Error, m_Service.SaveFilesToDisk(RootWeb, "Shared Documents/missing.txt", first, "1.0"));
         }
     }
 }

@@ -404,9 +404,8 @@ namespace ObteZo.SharePoint.Service
 																	using (SPWeb webSiteForRestore = sourceWebSite)
 																	{
 																		String webSiteUrl = sourceWebSite.RootFolder.ServerRelativeUrl;
-																		// xiListItemUrl is appended directly, so it has to
-																		// carry its own leading separator relative to the
-																		// web's root folder.
+																		// The root folder's URL ends with a separator, so the
+																		// web-relative xiListItemUrl is appended directly.
 																		String fileUrl = webSiteUrl + xiListItemUrl;
 																		SPListItem listItem = sourceWebSite.GetListItem(fileUrl);
 																		// A non-document item is skipped without any error.
