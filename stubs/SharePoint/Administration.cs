@@ -222,7 +222,7 @@ namespace Microsoft.SharePoint.Administration
         public void Backup(string strSiteUrl, string strFilename, bool bOverwrite)
         {
             string path = StandIn.PathOf(strSiteUrl);
-            XElement site = StandIn.LiveSites(m_Databases).FirstOrDefault(s => StandIn.PathOf(StandIn.Str(s, "url")).Equals(path, StandIn.Ic));
+            XElement site = LiveSiteAt(path);
             if (site == null)
                 throw new FileNotFoundException(string.Format("The site collection {0} was not found.", strSiteUrl));
             if (File.Exists(strFilename) && !bOverwrite)
@@ -239,7 +239,7 @@ namespace Microsoft.SharePoint.Administration
             if (!StandIn.IsManagedPath(m_WebApplication.Element, path))
                 throw new SPException(string.Format("The URL {0} is not under a managed path of the web application.", strSiteUrl));
             XElement site = SiteBackupFile.Read(strFilename);
-            XElement existing = StandIn.LiveSites(m_Databases).FirstOrDefault(s => StandIn.PathOf(StandIn.Str(s, "url")).Equals(path, StandIn.Ic));
+            XElement existing = LiveSiteAt(path);
             if (existing != null && !bOverwrite)
                 throw new SPException(string.Format("Another site already exists at {0}.", strSiteUrl));
             if (existing != null)
@@ -248,6 +248,11 @@ namespace Microsoft.SharePoint.Administration
                 throw new SPException(string.Format("A site collection with the id {0} already exists in the web application.", StandIn.Id(site)));
             site.SetAttributeValue("url", path);
             m_Databases.OrderBy(d => d.Elements("Site").Count()).First().Add(site);
+        }
+
+        private XElement LiveSiteAt(string path)
+        {
+            return StandIn.LiveSites(m_Databases).FirstOrDefault(s => StandIn.PathOf(StandIn.Str(s, "url")).Equals(path, StandIn.Ic));
         }
 
         public IEnumerator<SPSite> GetEnumerator() { return StandIn.LiveSites(m_Databases).ToList().Select(s => new SPSite(s)).GetEnumerator(); }
