@@ -1,8 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Reflection;
-using System.Threading;
 using System.Xml.Linq;
 
 using ObteZo.SharePoint.Contract.Properties;
@@ -11,13 +10,11 @@ using Xunit;
 namespace ObteZo.SharePoint.Service.Tests
 {
     /// <summary>
-    /// The host's entry point run as the shell starts it, in this process (Mono shares no named
-    /// mutex or event between processes).
+    /// The host run in a process of its own: when it aborts its listeners, Mono's dispatcher thread
+    /// can throw, and the test runner ends on any such exception.
     /// </summary>
     public class HostTests : IDisposable
     {
-        private const string kGuardEventName = "GRT.RECOVERYSERVICE.GUARD.EF97BE11-DAA1-4BE4-BC6C-99DB5DD2FC29";
-
         private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "HostTests." + Guid.NewGuid().ToString("N"));
         private readonly string m_Farm;
         private readonly string m_OldFarm = Environment.GetEnvironmentVariable("SHAREPOINT_STANDIN_FARM");
@@ -36,12 +33,30 @@ namespace ObteZo.SharePoint.Service.Tests
             Directory.Delete(m_Folder, true);
         }
 
-        private static Thread StartHost(string guardName)
+        /// <summary>
+        /// Runs an exe of the test's folder to its end and checks that its output holds the steps in order.
+        /// </summary>
+        private static string Run(string file, string arguments, out int exitCode, params string[] steps)
         {
-            MethodInfo main = Assembly.Load("ObteZo.SharePoint.Host").EntryPoint;
-            var thread = new Thread(() => main.Invoke(null, new object[] { new[] { guardName } }));
-            thread.Start();
-            return thread;
+            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), file + " did not end");
+
+                int position = 0;
+                foreach (string step in steps)
+                {
+                    position = output.IndexOf(step, position, StringComparison.Ordinal);
+                    Assert.True(position >= 0, step + " missing in order:\n" + output);
+                }
+                exitCode = process.ExitCode;
+                return output;
+            }
         }
 
         private string AccessDenied()
@@ -65,41 +80,31 @@ namespace ObteZo.SharePoint.Service.Tests
         [Fact]
         public void HostServesUntilParentReleasesItsMutex()
         {
-            string guardName = "HostTests." + Guid.NewGuid();
-            using (var parent = new Mutex(true, guardName))
-            using (var ready = new EventWaitHandle(false, EventResetMode.ManualReset, kGuardEventName))
-            {
-                ready.Reset();
-                Thread host = StartHost(guardName);
+            // The launcher owns the guard mutex, runs the host, waits for its guard event, fetches
+            // the WSDL and releases the mutex; it exits with 0 only if all of that happened.
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            int exitCode;
+            string output = Run("ShellLauncher.exe", "\"" + folder + "\" HostTests." + Guid.NewGuid(), out exitCode,
+                "Remote administrator access denied: False", "Signaled.", "characters of WSDL",
+                "Parent application released its mutex", "Remote administrator access denied: True",
+                "Launcher: host ended.");
 
-                Assert.True(ready.WaitOne(TimeSpan.FromSeconds(30)), "guard event not signalled");
-                string wsdl = Metadata();
-                Assert.NotNull(wsdl);
-                Assert.Contains("IContentDatabaseBrowser", wsdl);
-                Assert.Contains("ISharePointBrowser", wsdl);
-                Assert.Contains("ISharePointRecovery", wsdl);
-                Assert.Equal("false", AccessDenied());
-
-                parent.ReleaseMutex();
-                Assert.True(host.Join(TimeSpan.FromSeconds(30)), "host did not stop");
-                Assert.Null(Metadata());
-                Assert.Equal("true", AccessDenied());
-            }
+            Assert.True(exitCode == 0, output);
+            Assert.Null(Metadata());
+            Assert.Equal("true", AccessDenied());
         }
 
         [Fact]
         public void HostWithoutParentStopsWithoutSignalling()
         {
-            using (var ready = new EventWaitHandle(false, EventResetMode.ManualReset, kGuardEventName))
-            {
-                ready.Reset();
-                Thread host = StartHost("HostTests.NoParent." + Guid.NewGuid());
+            // Access is denied again before hosting is aborted, so that step is the last one checked.
+            string output = Run("ObteZo.SharePoint.Host.exe", "HostTests.NoParent." + Guid.NewGuid(), out _,
+                "Remote administrator access denied: False", "Parent application is not running",
+                "Remote administrator access denied: True");
 
-                Assert.True(host.Join(TimeSpan.FromSeconds(30)), "host did not stop");
-                Assert.False(ready.WaitOne(0));
-                Assert.Null(Metadata());
-                Assert.Equal("true", AccessDenied());
-            }
+            Assert.DoesNotContain("Signaled.", output);
+            Assert.Null(Metadata());
+            Assert.Equal("true", AccessDenied());
         }
     }
 }
