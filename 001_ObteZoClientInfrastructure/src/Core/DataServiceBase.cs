@@ -151,7 +151,7 @@ namespace ObteZo.ClientInfrastructure.Core
         /// </summary>
         public WebSite[] GetWebsites()
         {
-            return Call(m_SharePointBrowser, c => c.GetTargetsForSubWebSite());
+            return GetSiteCollectionsAndWebsites();
         }
 
         public SharePointObject[] GetListsAndFolders(Guid xiSourceListItemId, bool xiIsFolder)
