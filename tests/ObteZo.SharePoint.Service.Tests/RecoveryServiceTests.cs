@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.SharePoint;
+using Tools = ObteZo.Framework.Tools;
 using ObteZo.SharePoint.Contract.Data;
 using ObteZo.SharePoint.Contract.Exceptions;
 using Xunit;
@@ -116,23 +116,13 @@ namespace ObteZo.SharePoint.Service.Tests
         /// <summary>Reads a result file of the service and deletes it, as the client does.</summary>
         private static T Read<T>(string file)
         {
-            try
-            {
-                using (FileStream stream = File.OpenRead(file))
-                    return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            Assert.True(File.Exists(file), "no result file " + file);
+            return Tools.DeserializeObject<T>(file);
         }
 
         private string WriteRequests(params TaskRequest[] requests)
         {
-            string file = Path.Combine(m_Folder, Guid.NewGuid() + ".xml");
-            using (FileStream stream = File.Create(file))
-                new DataContractSerializer(typeof(TaskRequest[])).WriteObject(stream, requests);
-            return file;
+            return Tools.SerializeObject(requests, m_Folder);
         }
 
         private static ListItemQueryState State(int pageSize, string search = null)
