@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ObteZo.ClientInfrastructure.Core;
 using ObteZo.Framework;
+using ObteZo.ModuleRecovery.Services;
 using ObteZo.SharePoint.Contract.Data;
 using ObteZo.SharePoint.Contract.ServiceContracts;
 using Xunit;
@@ -73,6 +75,25 @@ namespace ObteZo.Client.Tests
             Assert.Empty(m_Proxy.GetListsWithOriginParentInfo(new[] { Guid.NewGuid() }));
         }
 
+        [Fact]
+        public void RibbonBrowsing_WithNoParentAsksTheServiceForEveryWebAndList()
+        {
+            // The ribbon's web site, list and library commands clear the current parent.
+            var service = new DataService(m_Proxy);
+
+            Assert.Equal(Guid.Empty, Query<WebSite>(service, "GetWebSites", new object[] { null }).Single().SiteCollectionId);
+            Assert.Equal(Guid.Empty, Query<List>(service, "GetLists", null, true).Single().ParentWebId);
+        }
+
+        /// <summary>
+        /// The query that GetWebSitesAsync and GetListsAsync run on a background thread; their
+        /// delivery on the dispatcher needs WPF's, which Mono's WindowsBase does not implement.
+        /// </summary>
+        private static T[] Query<T>(DataService xiService, string xiMethod, params object[] xiArgs)
+        {
+            return (T[])typeof(DataService).GetMethod(xiMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(xiService, xiArgs);
+        }
+
         /// <summary>
         /// Writes its answers to files as the service does; a query state is answered with a copy,
         /// as it arrives over WCF.
@@ -141,7 +162,7 @@ namespace ObteZo.Client.Tests
             public void CancelOperation(Guid operationId) { throw new NotSupportedException(); }
             public SiteCollection[] GetSiteCollections() { throw new NotSupportedException(); }
             public OriginParentInfo[] GetSiteCollectionOriginParentInfo(Guid[] siteCollectionIds) { throw new NotSupportedException(); }
-            public WebSite[] GetWebSites(Guid xiParentSiteCollectionId) { throw new NotSupportedException(); }
+            public WebSite[] GetWebSites(Guid xiParentSiteCollectionId) { return new[] { new WebSite { SiteCollectionId = xiParentSiteCollectionId } }; }
             public OriginParentInfo[] GetWebSiteOriginParentInfo(Guid[] webSiteIds) { throw new NotSupportedException(); }
             public ListItemQueryState GetAllFolders(ListItemQueryState xioListItemQueryState) { throw new NotSupportedException(); }
         }

@@ -19,6 +19,18 @@ namespace ObteZo.ModuleRecovery.Services
 	[System.ComponentModel.Composition.Export(typeof(IDataService))]
 	public class DataService : DataServiceBase, IDataService
 	{
+		public DataService()
+		{
+		}
+
+		/// <summary>
+		/// Calls the given proxy instead of the service's channels.
+		/// </summary>
+		public DataService(DataServiceProxy xiProxy)
+			: base(xiProxy)
+		{
+		}
+
 		#region IDataService Members
 
 		public SetConnectionStringResult SetConnectionString(string xiConnectionString)
@@ -78,7 +90,7 @@ namespace ObteZo.ModuleRecovery.Services
 		{
 			return DoAsyncGuardedOperation(
 				() =>
-				ECM360DataServiceProxy.GetWebSites(parent.Id),
+				ECM360DataServiceProxy.GetWebSites(parent == null ? Guid.Empty : parent.Id),
 					(ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving web sites failed."), null);
 		}
 
@@ -110,7 +122,7 @@ namespace ObteZo.ModuleRecovery.Services
 		{
 			return DoAsyncGuardedOperation(
 				() =>
-				ECM360DataServiceProxy.GetLists(parentWeb.Id, xiLibraryOnly),
+				ECM360DataServiceProxy.GetLists(parentWeb == null ? Guid.Empty : parentWeb.Id, xiLibraryOnly),
 					(ex) => Singleton<Logger>.Instance.LogException(ex, "Retrieving lists failed."), null);
 		}
 
