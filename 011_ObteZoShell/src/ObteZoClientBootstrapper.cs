@@ -52,8 +52,9 @@ namespace ObteZo.Shell
             ServiceLocator.Current.GetInstance<IRegionManager>().Regions[RegionNames.WorkspaceRegion]
                 .Add(ServiceLocator.Current.GetInstance<object>("AboutView"));
 
-            // Sets Application.Current.MainWindow (App.Start shuts down when it closes) and shows it.
-            base.InitializeShell();
+            // App.Start shuts down when the main window closes.
+            Application.Current.MainWindow = (Window)Shell;
+            Application.Current.MainWindow.Show();
         }
     }
 }

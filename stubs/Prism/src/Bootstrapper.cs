@@ -32,19 +32,10 @@ namespace Microsoft.Practices.Prism
         protected abstract DependencyObject CreateShell();
 
         /// <summary>
-        /// Makes a Window shell the application's main window and shows it.
+        /// Does nothing here; a bootstrapper that has a window shell shows it in its override.
         /// </summary>
         protected virtual void InitializeShell()
         {
-            var window = Shell as Window;
-            if (window != null)
-            {
-                if (Application.Current != null)
-                {
-                    Application.Current.MainWindow = window;
-                }
-                window.Show();
-            }
         }
 
         protected abstract void InitializeModules();
