@@ -226,7 +226,7 @@ namespace ObteZo.Shell
                 return;
             }
 
-            Singleton<Logger>.Instance.LogTrace(MessageResource.InstanceAlreadyExistText);
+            Singleton<Logger>.Instance.LogTrace(Singleton<StringManager>.Instance.GetString("InstanceAlreadyExistText"));
 
             Process currentProcess = Process.GetCurrentProcess();
             Process[] processes = Process.GetProcessesByName(currentProcess.ProcessName);

@@ -66,6 +66,7 @@ namespace ObteZo.Framework.Tests
             FwAssert.NotOutOfRange(5, 1, 5, "n");
             FwAssert.ExpectedType(new ArgumentNullException(), "arg", typeof(ArgumentException));
             FwAssert.CheckEnumItemRange(SmoAuthenticationMode.SqlServerAuthentication, "mode", typeof(SmoAuthenticationMode));
+            XAssert.Equal("Another instance of the application is already running.", Singleton<StringManager>.Instance.GetString("InstanceAlreadyExistText"));
         }
 
         [Fact]
