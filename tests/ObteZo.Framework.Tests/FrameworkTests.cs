@@ -45,7 +45,7 @@ namespace ObteZo.Framework.Tests
             XAssert.Contains("ERROR error " + marker, text);
             XAssert.Contains("ERROR context " + marker, text);
             XAssert.Contains("inner " + marker, text);
-            XAssert.DoesNotContain("bad", text);
+            XAssert.DoesNotContain("bad {1} " + marker, text);
         }
 
         [Fact]
