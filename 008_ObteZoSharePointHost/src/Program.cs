@@ -65,6 +65,8 @@ namespace ObteZo.SharePoint.Host
                     xlGuard.Set();
                     Singleton<Logger>.Instance.LogTrace(@"Signaled.");
 
+                    // Both a plain and an abandoned wait make this process the mutex's owner.
+                    bool xlOwned = false;
                     while (false == CancellationToken)
                     {
                         try
@@ -73,6 +75,7 @@ namespace ObteZo.SharePoint.Host
                             // process then shuts down.
                             if (true == xlInstanceMutex.WaitOne())
                             {
+                                xlOwned = true;
                                 break;
                             }
                         }
@@ -80,6 +83,7 @@ namespace ObteZo.SharePoint.Host
                         {
                             // An abandoned mutex means the parent ended without releasing it,
                             // which is also the signal to shut down.
+                            xlOwned = true;
                             break;
                         }
                         catch (ObjectDisposedException xlDisposedException)
@@ -90,6 +94,11 @@ namespace ObteZo.SharePoint.Host
                     }
 
                     Singleton<Logger>.Instance.LogTrace(@"Parent application released its mutex or ended, exiting ...");
+                    if (xlOwned)
+                    {
+                        xlInstanceMutex.ReleaseMutex();
+                    }
+                    xlInstanceMutex.Close();
                 }
 
                 // Runs whether or not the parent was found, so remote administrator access is

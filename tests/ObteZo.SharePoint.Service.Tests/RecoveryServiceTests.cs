@@ -165,6 +165,8 @@ namespace ObteZo.SharePoint.Service.Tests
             Assert.Empty(m_Service.GetWebSites(Guid.NewGuid()));
             Assert.Throws<FaultException<SharePointExceptionData>>(() => m_Service.RestoreList(Guid.Empty, RootWeb, Team));
             Assert.Throws<FaultException<SharePointExceptionData>>(() => m_Service.RestoreSiteCollection(Guid.Empty, Team));
+            // Error data made from an exception alone names the method that made it.
+            Assert.Contains(nameof(EmptyConnectionStringAndUnknownIdsGiveNothingOrAFault), new SharePointExceptionData(new InvalidOperationException()).MethodName);
         }
 
         [Fact]
@@ -269,11 +271,13 @@ namespace ObteZo.SharePoint.Service.Tests
         public void ListItemOriginParentIsTheLiveFolder()
         {
             Connect();
+            // A request file with a string past the reader's default quota of 8192 characters is read too.
             string requests = WriteRequests(
                 new TaskRequest { ObjectId = Summary, ParentWebSiteId = RootWeb, ParentUrl = ReportsUrl },
-                new TaskRequest { ObjectId = AlphaPlan, ParentWebSiteId = Projects, ParentUrl = Team + "/projects/Lists/Plans" });
+                new TaskRequest { ObjectId = AlphaPlan, ParentWebSiteId = Projects, ParentUrl = Team + "/projects/Lists/Plans" },
+                new TaskRequest { ObjectId = Welcome, ParentWebSiteId = RootWeb, ParentUrl = Team + "/" + new string('x', 9000) });
             OriginParentInfo[] origins = Read<OriginParentInfo[]>(m_Service.GetListItemOriginParentInfo(requests));
-            Assert.Equal(new[] { ReportsUrl, "" }, origins.Select(o => o.OriginParentUrl));
+            Assert.Equal(new[] { ReportsUrl, "", "" }, origins.Select(o => o.OriginParentUrl));
         }
 
         [Fact]
@@ -363,6 +367,9 @@ namespace ObteZo.SharePoint.Service.Tests
             Assert.True(m_Service.CheckExistWebSite(new[] { "", Team }));
             Assert.False(m_Service.CheckExistWebSite(new[] { "http://localhost/sites/none" }));
             Assert.False(m_Service.CheckExistList(new[] { Team + "/Lists/Plans" }));
+            // A list URL under no site collection is an absent list, not an error.
+            Assert.False(m_Service.CheckExistList(new[] { "http://localhost/other/Lists/Tasks" }));
+            Assert.True(m_Service.CheckExistList(new[] { "http://localhost/other/Lists/Tasks", Team + "/Lists/Tasks" }));
 
             ValidateTargetResult[] results = m_Service.ValidateTargetSiteCollections(new[]
             {

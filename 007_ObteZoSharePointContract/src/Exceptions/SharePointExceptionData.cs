@@ -38,8 +38,12 @@ namespace ObteZo.SharePoint.Contract.Exceptions
         {
         }
 
+        /// <summary>
+        /// Passes a skip of one more, as the message-only constructor does, so the recorded frame
+        /// is this constructor's caller.
+        /// </summary>
         public SharePointExceptionData(Exception xiException, int xiSkipFrames = 0)
-            : this(string.Empty, xiException, xiSkipFrames)
+            : this(string.Empty, xiException, xiSkipFrames + 1)
         {
         }
 

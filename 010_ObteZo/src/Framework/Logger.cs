@@ -67,10 +67,10 @@ namespace ObteZo.Framework
             {
                 StringBuilder traceMessage = new StringBuilder();
                 // Each argument becomes one line. The arguments are not format parameters, and a
-                // null item throws here.
-                foreach (var item in xiArguments)
+                // null item gives an empty line.
+                foreach (var item in xiArguments ?? new object[0])
                 {
-                    traceMessage.Append(item.ToString());
+                    traceMessage.Append(item);
                     traceMessage.Append(Environment.NewLine);
                 }
 

@@ -799,6 +799,7 @@ namespace ObteZo.SharePoint.Service
                                     xioListItemQueryState.Result = TaskResult.Canceled;
                                     // This break leaves the site collection loop, so the remaining
                                     // site collections are not scanned.
+                                    siteCollection.Dispose();
                                     break;
                                 }
                             }
@@ -949,6 +950,7 @@ namespace ObteZo.SharePoint.Service
                                 if(!s_PendedOperations.Contains(xioListItemQueryState.CorrelatedId))
                                 {
                                     xioListItemQueryState.Result = TaskResult.Canceled;
+                                    siteCollection.Dispose();
                                     break;
                                 }
                             }

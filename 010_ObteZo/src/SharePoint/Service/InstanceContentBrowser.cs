@@ -213,10 +213,13 @@ namespace ObteZo.SharePoint.Service
                 {
                     SPSecurity.RunWithElevatedPrivileges(() =>
                     {
-                        // Finds the source list in the backed-up content database. No null check
-                        // follows, so when the item is not found each web's filter throws and is
-                        // logged as a broken web.
+                        // Finds the source list in the backed-up content database; an item that
+                        // is not there is an error, not an empty target list.
                         var sourceList = GetListByListItemId(connectionString, sourceListItemId);
+                        if (sourceList == null)
+                        {
+                            throw new KeyNotFoundException(string.Format("List item [{0}] was not found in the content database.", sourceListItemId));
+                        }
 
                         foreach (var siteCollection in SPWebService.ContentService.WebApplications.SelectMany(a => a.Sites))
                         {
@@ -305,6 +308,10 @@ namespace ObteZo.SharePoint.Service
                         // Searches only folders, so an id that belongs to a plain item does not
                         // match here.
                         var sourceList = GetListByFolderId(connectionString, sourceListItemId);
+                        if (sourceList == null)
+                        {
+                            throw new KeyNotFoundException(string.Format("Folder [{0}] was not found in the content database.", sourceListItemId));
+                        }
 
                         foreach (var siteCollection in SPWebService.ContentService.WebApplications.SelectMany(a => a.Sites))
                         {

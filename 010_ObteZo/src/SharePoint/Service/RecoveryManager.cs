@@ -671,8 +671,8 @@ namespace ObteZo.SharePoint.Service
 		}
 
 		/// <summary>
-		/// Returns true once any URL resolves to a list. Any failure from GetList is treated as the
-		/// list not existing.
+		/// Returns true once any URL resolves to a list. Any failure from GetList, or a URL under no
+		/// site collection, is treated as the list not existing.
 		/// </summary>
 		public static Boolean CheckExistLiveList(String[] listUrls)
 		{
@@ -683,23 +683,30 @@ namespace ObteZo.SharePoint.Service
 				{
 				    foreach (var listUrl in listUrls)
 					{
-						using (var siteCollection = new SPSite(listUrl))
-						using (var site = siteCollection.OpenWeb())
+						try
 						{
-							if (site != null && site.Exists)
+							using (var siteCollection = new SPSite(listUrl))
+							using (var site = siteCollection.OpenWeb())
 							{
-							    try
-							    {
-									site.GetList(listUrl);
-									listExists = true;
-									break;
-							    }
-							    catch
-							    {
-							        listExists = false;
-							    }
+								if (site != null && site.Exists)
+								{
+								    try
+								    {
+										site.GetList(listUrl);
+										listExists = true;
+										break;
+								    }
+								    catch
+								    {
+								        listExists = false;
+								    }
+								}
 							}
-						}			
+						}
+						catch (FileNotFoundException)
+						{
+							listExists = false;
+						}
 					}
 				}
 			});

@@ -109,6 +109,7 @@ namespace ObteZo.SharePoint.Service.DataOperation
 				finally
 				{
 					site.AllowUnsafeUpdates = originalAllowUnsafeUpdateValue;
+					subWeb.Dispose();
 				}
 			}
 		}

@@ -361,8 +361,13 @@ namespace ObteZo.SharePoint.Service.Helpers
                                                      return guard;
                                                  });
             }
-            catch
+            catch (Exception ex)
             {
+                // The cancellation after a match ends up here too; any other failure is logged.
+                if (!guard)
+                {
+                    Singleton<Logger>.Instance.LogException(ex);
+                }
             }
 
             return result;
@@ -402,7 +407,7 @@ namespace ObteZo.SharePoint.Service.Helpers
                 try
                 {
                     using (var fileStream = new FileStream(xiFileName, FileMode.Open))
-                    using (XmlDictionaryReader xmlDictionaryReader = XmlDictionaryReader.CreateTextReader(fileStream, new XmlDictionaryReaderQuotas()))
+                    using (XmlDictionaryReader xmlDictionaryReader = XmlDictionaryReader.CreateTextReader(fileStream, XmlDictionaryReaderQuotas.Max))
                     {
                         var serializer = new DataContractSerializer(typeof (T));
                         result = (T)serializer.ReadObject(xmlDictionaryReader, true);
@@ -502,7 +507,7 @@ namespace ObteZo.SharePoint.Service.Helpers
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(xiObject);
                 using (var stream = new MemoryStream(buffer))
                 {
-                    using (XmlDictionaryReader xmlDictionaryReader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas()))
+                    using (XmlDictionaryReader xmlDictionaryReader = XmlDictionaryReader.CreateTextReader(stream, XmlDictionaryReaderQuotas.Max))
                     {
                         var serializer = new DataContractSerializer(typeof (T));
                         result = (T)serializer.ReadObject(xmlDictionaryReader, true);
@@ -1263,11 +1268,20 @@ namespace ObteZo.SharePoint.Service.Helpers
                                                      {
                                                          Thread.Sleep(TimeSpan.FromSeconds(1));
                                                          // SingleOrDefault throws if two history entries for
-                                                         // this job start after startTime; that exception
-                                                         // escapes the worker thread rather than the caller's
-                                                         // try block.
-                                                         jobHistory = xiWebApplication.JobHistoryEntries.SingleOrDefault(
-                                                             h => h.JobDefinitionId == job.Id && h.StartTime > startTime);
+                                                         // this job start after startTime. An error here is
+                                                         // logged on the worker thread and ends the wait with
+                                                         // no history, which counts as failure.
+                                                         try
+                                                         {
+                                                             jobHistory = xiWebApplication.JobHistoryEntries.SingleOrDefault(
+                                                                 h => h.JobDefinitionId == job.Id && h.StartTime > startTime);
+                                                         }
+                                                         catch (Exception e)
+                                                         {
+                                                             Singleton<Logger>.Instance.LogException(e, string.Format("Reading the Gradual Delete Job history has failed, WebApplication Url: {0}", xiWebApplication.Name));
+                                                             doneEvent.Set();
+                                                             break;
+                                                         }
                                                          if (jobHistory != null)
                                                          {
                                                              doneEvent.Set();
@@ -1306,8 +1320,10 @@ namespace ObteZo.SharePoint.Service.Helpers
             var result = false;
             try
             {
-                var serviceController = new ServiceController("SPTimerV4");
-                result = serviceController.Status == ServiceControllerStatus.Running;
+                using (var serviceController = new ServiceController("SPTimerV4"))
+                {
+                    result = serviceController.Status == ServiceControllerStatus.Running;
+                }
                 if (!result)
                 {
                     Singleton<Logger>.Instance.LogTrace(string.Format("SharePoint Timer Service {0} is not running.", "SPTimerV4"));
@@ -1367,11 +1383,10 @@ namespace ObteZo.SharePoint.Service.Helpers
                 }
                 finally
                 {
-                    // The connection is closed only when it is open; a broken connection is left
-                    // as it is.
-                    if (conn != null && conn.State != ConnectionState.Closed && conn.State != ConnectionState.Broken)
+                    // Dispose closes an open or broken connection and returns it to the pool.
+                    if (conn != null)
                     {
-                        conn.Close();
+                        conn.Dispose();
                         conn = null;
                     }
                 }
