@@ -137,8 +137,12 @@ namespace ObteZo.Framework
                                 Guard.ReleaseMutex();
                             }
 
-                            Guard.Dispose();
-                            Guard = null;
+                            // Guard is null when creating the mutex failed.
+                            if (Guard != null)
+                            {
+                                Guard.Dispose();
+                                Guard = null;
+                            }
                         }
                     }
                 }

@@ -64,10 +64,10 @@ namespace ObteZo.Framework
             {
                 StringBuilder lStringBuilder = new StringBuilder();
 
-                foreach(var lItem in xiArguments)
+                foreach(var lItem in xiArguments ?? new object[0])
                 {
-                    // A null entry in xiArguments throws a NullReferenceException here.
-                    lStringBuilder.Append(lItem.ToString());
+                    // A null entry in xiArguments gives an empty line.
+                    lStringBuilder.Append(lItem);
                     lStringBuilder.Append(Environment.NewLine);
                 }
                 lStringBuilder.AppendLine(CollectExceptionMessages(xiException));

@@ -49,6 +49,19 @@ namespace ObteZo.Framework
             {
                 if (!m_Disposed)
                 {
+                    // The finalizer leaves the counters and timers to their own finalizers.
+                    if (xiDisposing)
+                    {
+                        lock (m_SyncRoot)
+                        {
+                            m_InternalTimer.Dispose();
+                            m_Timer.Dispose();
+                            foreach (PerformanceCounter perfCounter in m_PerformanceCounters)
+                            {
+                                perfCounter.Dispose();
+                            }
+                        }
+                    }
                 }
             }
             finally

@@ -538,13 +538,13 @@ namespace ObteZo.Framework
                 }
                 finally
                 {
-                    if (sqlConnection != null && sqlConnection.State != ConnectionState.Closed && sqlConnection.State != ConnectionState.Broken)
+                    if (sqlConnection != null)
                     {
-                        // ClearPool before Close stops the pooled physical connection from keeping
+                        // ClearPool before Dispose stops the pooled physical connection from keeping
                         // a session open in the attached database. Such a session counts as an
                         // active connection and gets in the way of single-user mode and detach.
                         SqlConnection.ClearPool(sqlConnection);
-                        sqlConnection.Close();
+                        sqlConnection.Dispose();
                         sqlConnection = null;
                     }
                 }
@@ -583,10 +583,10 @@ namespace ObteZo.Framework
                 }
                 finally
                 {
-                    if (sqlConnection != null && sqlConnection.State != ConnectionState.Closed && sqlConnection.State != ConnectionState.Broken)
+                    if (sqlConnection != null)
                     {
                         SqlConnection.ClearPool(sqlConnection);
-                        sqlConnection.Close();
+                        sqlConnection.Dispose();
                         sqlConnection = null;
                     }
                 }
@@ -651,46 +651,50 @@ namespace ObteZo.Framework
 
                 // If the key or the value is missing, the null reference fails inside the try; the
                 // error is logged and nothing is added.
-                RegistryKey sqlServersMicrosoft = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server");
-                String[] sqlServerInstances = (String[])sqlServersMicrosoft.GetValue(@"InstalledInstances");
-                foreach (String item in sqlServerInstances)
+                using (RegistryKey sqlServersMicrosoft = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server"))
                 {
-                    SqlInstance record = new SqlInstance();
+                    String[] sqlServerInstances = (String[])sqlServersMicrosoft.GetValue(@"InstalledInstances");
+                    foreach (String item in sqlServerInstances)
+                    {
+                        SqlInstance record = new SqlInstance();
                     
-                    // Entries equal to MSSQLSERVER or starting with MSSQL$ map to the bare machine
-                    // name. Other entries become MACHINE\NAME, e.g. "SQLEXPRESS" on "HOST1" gives
-                    // "HOST1\SQLEXPRESS".
-                    if (item.CompareTo("MSSQLSERVER") == 0 || item.StartsWith("MSSQL$"))
-                    {
-                        record.Name = Environment.MachineName;                        
-                    }
-                    else
-                    {
-                        record.Name = Environment.MachineName + System.IO.Path.DirectorySeparatorChar + item;
-                    }
-                    record.Instance = record.Name;
-                    record.IsClustered = false;
-                    record.IsLocal = true;
-                    record.IsDefault = true;
-                    record.Server = Environment.MachineName;
-                    record.Version = string.Empty;
-                    
-                    try
-                    {
-                        // A missing or unreadable version key leaves Version empty, and the
-                        // instance is still added.
-                        RegistryKey sqlServerEngine = sqlServersMicrosoft.OpenSubKey(item + @"\MSSQLServer\CurrentVersion");
-                        if (sqlServerEngine != null)
+                        // Entries equal to MSSQLSERVER or starting with MSSQL$ map to the bare machine
+                        // name. Other entries become MACHINE\NAME, e.g. "SQLEXPRESS" on "HOST1" gives
+                        // "HOST1\SQLEXPRESS".
+                        if (item.CompareTo("MSSQLSERVER") == 0 || item.StartsWith("MSSQL$"))
                         {
-                            record.Version = (String)sqlServerEngine.GetValue(@"CurrentVersion");
+                            record.Name = Environment.MachineName;                        
                         }
-                    }
-                    catch
-                    {
-                    }
+                        else
+                        {
+                            record.Name = Environment.MachineName + System.IO.Path.DirectorySeparatorChar + item;
+                        }
+                        record.Instance = record.Name;
+                        record.IsClustered = false;
+                        record.IsLocal = true;
+                        record.IsDefault = true;
+                        record.Server = Environment.MachineName;
+                        record.Version = string.Empty;
+                    
+                        try
+                        {
+                            // A missing or unreadable version key leaves Version empty, and the
+                            // instance is still added.
+                            using (RegistryKey sqlServerEngine = sqlServersMicrosoft.OpenSubKey(item + @"\MSSQLServer\CurrentVersion"))
+                            {
+                                if (sqlServerEngine != null)
+                                {
+                                    record.Version = (String)sqlServerEngine.GetValue(@"CurrentVersion");
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
 
-                    Singleton<Logger>.Instance.LogTrace("Smo:    {0}.", record.ToString());
-                    xioResult.Add(record);
+                        Singleton<Logger>.Instance.LogTrace("Smo:    {0}.", record.ToString());
+                        xioResult.Add(record);
+                    }
                 }
 
                 Singleton<Logger>.Instance.LogTrace("Smo: Finished enumeration of machine specific instances.");
@@ -824,7 +828,14 @@ namespace ObteZo.Framework
             Server sqlServerInstance = Smo.ConnectToMsSqlServer(xiSqlInstanceName, xiMsSqlAuthentication, xiUserId, xiPassword);
             Assert.NonNullReference(sqlServerInstance, "sqlServerInstance");
 
-            return sqlServerInstance.Databases.Contains(xiDatabaseName);
+            try
+            {
+                return sqlServerInstance.Databases.Contains(xiDatabaseName);
+            }
+            finally
+            {
+                sqlServerInstance.ConnectionContext.Disconnect();
+            }
         }
 
         public static String GetDatabaseName(string xiPrefix, string xiSqlInstanceName, SmoAuthenticationMode xiMsSqlAuthentication, string xiUserId, string xiPassword)
@@ -857,6 +868,10 @@ namespace ObteZo.Framework
             {
                 Singleton<Logger>.Instance.LogException(ex, new Object[] { "Smo: Failed to get a database name." });
                 throw;
+            }
+            finally
+            {
+                sqlServerInstance.ConnectionContext.Disconnect();
             }
             return result;
         }
@@ -981,9 +996,9 @@ namespace ObteZo.Framework
             }
             finally
             {
-                if (sqlConnection != null && sqlConnection.State != ConnectionState.Closed && sqlConnection.State != ConnectionState.Broken)
+                if (sqlConnection != null)
                 {
-                    sqlConnection.Close();
+                    sqlConnection.Dispose();
                     sqlConnection = null;
                 }
             }
@@ -1083,9 +1098,9 @@ namespace ObteZo.Framework
             }
             finally
             {
-                if (sqlConnection != null && sqlConnection.State != ConnectionState.Closed && sqlConnection.State != ConnectionState.Broken)
+                if (sqlConnection != null)
                 {
-                    sqlConnection.Close();
+                    sqlConnection.Dispose();
                     sqlConnection = null;
                 }
             }
@@ -1135,8 +1150,8 @@ namespace ObteZo.Framework
         }
 
         /// <summary>
-        /// Neither step throws to the caller. Failures are only logged, and after 12 failed detach
-        /// attempts, 5 s apart, the method returns normally.
+        /// A failed single-user switch is only logged. A failed detach is retried 12 times, 5 s
+        /// apart, and the last failure is thrown to the caller.
         /// </summary>
         private static void DetachDatabase(Server xiSqlServerInstance, string xiDatabaseName)
         {
@@ -1165,6 +1180,10 @@ namespace ObteZo.Framework
                 catch (Exception ex)
                 {
                     Singleton<Logger>.Instance.LogException(ex, new Object[] { string.Format("Smo: DetachDatabase call failed at attempt {0}, retrying ...", attempt) });   
+                    if (attempt == kDetachAttempts - 1)
+                    {
+                        throw;
+                    }
                 }
                 Thread.Sleep(TimeSpan.FromSeconds(kDetachDelay));
             }

@@ -92,7 +92,7 @@ namespace ObteZo.Framework
             {
                try
                {
-                  using(XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas()))
+                  using(XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stream, XmlDictionaryReaderQuotas.Max))
                   {
                      DataContractSerializer formatter = new DataContractSerializer(typeof(T), null, int.MaxValue, false, false, null);
                      result = (T) formatter.ReadObject(reader, true);
@@ -260,7 +260,14 @@ namespace ObteZo.Framework
                      watcher = new FileSystemWatcher(xiDirectory);
                      watcher.Deleted += (xiSource, xiEventArgs) =>
                      {
-                        syncRoot.Set(); // signal delete
+                        try
+                        {
+                           syncRoot.Set(); // signal delete
+                        }
+                        catch(ObjectDisposedException)
+                        {
+                           // a deletion reported after the wait has ended
+                        }
                      };
                      watcher.EnableRaisingEvents = true;
                   }

@@ -380,51 +380,53 @@ namespace ObteZo.Shell
                 // machine with both 14.0 and 15.0, 15.0 wins.
                 for (int position = versions.Length - 1; position >= 0; position--)
                 {
-                    RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\" + versions[position], false);
-                    if (registryKey != null)
+                    using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\" + versions[position], false))
                     {
-                        // A missing "SharePoint" value gives null and counts as not installed. A
-                        // value that is not a string makes the cast throw, which the catch treats
-                        // as a detection failure.
-                        string value = "Installed".Equals((string)registryKey.GetValue("SharePoint")) ? "Installed" : "Not Installed";
-                        if (value == "Installed")
+                        if (registryKey != null)
                         {
-                            string version = (string)registryKey.GetValue("Version");
-                            // A missing or empty Version value gives the name "Unknown". The enum
-                            // is still chosen from the key position.
-                            SharePointVersionName = string.IsNullOrEmpty(version) ? "Unknown" : version;
-
-                            Singleton<Logger>.Instance.LogTrace("Microsoft SharePoint version detected: {0}", SharePointVersionName);
-                            this.UpdateSplashScreen(string.Format("Microsoft SharePoint version detected: {0}", SharePointVersionName), true);
-
-                            // The position indexes the versions array, so this switch must change
-                            // whenever that array does. Both 15.0 and 16.0 map to SharePoint2013,
-                            // and an unmatched position throws.
-                            switch (position)
+                            // A missing "SharePoint" value gives null and counts as not installed. A
+                            // value that is not a string makes the cast throw, which the catch treats
+                            // as a detection failure.
+                            string value = "Installed".Equals((string)registryKey.GetValue("SharePoint")) ? "Installed" : "Not Installed";
+                            if (value == "Installed")
                             {
-                                case 0:
-                                    SharePointVersion = Version.SharePoint2007;
-                                    // The version is set before throwing, so it stays
-                                    // SharePoint2007 after the catch reports the failure and the
-                                    // method returns false.
-                                    throw new InvalidOperationException("Unsupported Microsoft SharePoint version");
+                                string version = (string)registryKey.GetValue("Version");
+                                // A missing or empty Version value gives the name "Unknown". The enum
+                                // is still chosen from the key position.
+                                SharePointVersionName = string.IsNullOrEmpty(version) ? "Unknown" : version;
 
-                                case 1:
-                                    SharePointVersion = Version.SharePoint2010;
-                                    result = true;
-                                    break;
+                                Singleton<Logger>.Instance.LogTrace("Microsoft SharePoint version detected: {0}", SharePointVersionName);
+                                this.UpdateSplashScreen(string.Format("Microsoft SharePoint version detected: {0}", SharePointVersionName), true);
 
-                                case 2:
-                                case 3:
-                                    SharePointVersion = Version.SharePoint2013;
-                                    result = true;
-                                    break;
+                                // The position indexes the versions array, so this switch must change
+                                // whenever that array does. Both 15.0 and 16.0 map to SharePoint2013,
+                                // and an unmatched position throws.
+                                switch (position)
+                                {
+                                    case 0:
+                                        SharePointVersion = Version.SharePoint2007;
+                                        // The version is set before throwing, so it stays
+                                        // SharePoint2007 after the catch reports the failure and the
+                                        // method returns false.
+                                        throw new InvalidOperationException("Unsupported Microsoft SharePoint version");
 
-                                default:
-                                    throw new InvalidOperationException();
+                                    case 1:
+                                        SharePointVersion = Version.SharePoint2010;
+                                        result = true;
+                                        break;
+
+                                    case 2:
+                                    case 3:
+                                        SharePointVersion = Version.SharePoint2013;
+                                        result = true;
+                                        break;
+
+                                    default:
+                                        throw new InvalidOperationException();
+                                }
+
+                                break;
                             }
-
-                            break;
                         }
                     }
                 }
@@ -574,7 +576,13 @@ namespace ObteZo.Shell
                             // Runs on every path out of the wait, so the wait cursor set above
                             // never stays on screen.
                             Mouse.OverrideCursor = null;
+                            mutex.Dispose();
                         }
+                    }
+                    else
+                    {
+                        // This process made the event, so the host has not; the next poll asks again.
+                        mutex.Dispose();
                     }
                 }
 

@@ -34,6 +34,9 @@ namespace ObteZo.Framework.Tests
             Singleton<Logger>.Instance.LogWarning("warning {0}", marker);
             Singleton<Logger>.Instance.LogError("error {0}", marker);
             Singleton<Logger>.Instance.LogException(new InvalidOperationException("inner " + marker), "context " + marker);
+            // No argument array, or a null argument, still logs the exception.
+            Singleton<Logger>.Instance.LogException(new InvalidOperationException("no arguments " + marker), null);
+            Singleton<Logger>.Instance.LogException(new InvalidOperationException("null argument " + marker), new object[] { null });
             // A format error is logged in place of the message.
             Singleton<Logger>.Instance.LogTrace("bad {1} " + marker, "only one");
 
@@ -45,6 +48,8 @@ namespace ObteZo.Framework.Tests
             XAssert.Contains("ERROR error " + marker, text);
             XAssert.Contains("ERROR context " + marker, text);
             XAssert.Contains("inner " + marker, text);
+            XAssert.Contains("no arguments " + marker, text);
+            XAssert.Contains("null argument " + marker, text);
             XAssert.DoesNotContain("bad {1} " + marker, text);
         }
 
@@ -85,7 +90,8 @@ namespace ObteZo.Framework.Tests
         [Fact]
         public void Tools_SerializeAndDeserializeRoundTripAndDeleteTheFile()
         {
-            var data = new List<string> { "a", "b" };
+            // A string past the reader's default quota of 8192 characters is read back too.
+            var data = new List<string> { "a", new string('b', 10000) };
             string xml = Tools.SerializeObject(data, Path.Combine(m_Temp, "xml"));
             XAssert.Equal(data, Tools.DeserializeObject<List<string>>(xml));
             XAssert.False(File.Exists(xml));

@@ -15,9 +15,11 @@ namespace ObteZo.Framework.Security
 			try
 			{
 				//get the currently logged in user.
-				WindowsIdentity identity = WindowsIdentity.GetCurrent();
-				WindowsPrincipal principal = new WindowsPrincipal(identity);
-				result = principal.IsInRole(WindowsBuiltInRole.Administrator);
+				using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+				{
+					WindowsPrincipal principal = new WindowsPrincipal(identity);
+					result = principal.IsInRole(WindowsBuiltInRole.Administrator);
+				}
 			}
 			catch
 			{}

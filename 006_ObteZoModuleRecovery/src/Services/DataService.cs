@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading;
 using ObteZo.ClientInfrastructure.Core;
 using ObteZo.ClientInfrastructure.Extentions.Collections;
 using ObteZo.ClientInfrastructure.Interfaces;
@@ -362,7 +363,7 @@ namespace ObteZo.ModuleRecovery.Services
 
 		#endregion
 
-		private volatile bool m_AsyncGuard;
+		private int m_AsyncGuard;
 
 		/// <summary>
 		/// Runs the operation with no overlap guard. Exceptions are logged through onException and
@@ -401,11 +402,9 @@ namespace ObteZo.ModuleRecovery.Services
 
 			// Only one guarded call runs at a time. If another guarded call is already in
 			// progress, this one skips the operation and returns defaultValue without logging. The
-			// check and the set are two separate steps on a volatile field, so two threads can
-			// both see false and both enter.
-			if (!m_AsyncGuard)
+			// check and the set are one atomic step, so of two threads only one enters.
+			if (Interlocked.CompareExchange(ref m_AsyncGuard, 1, 0) == 0)
 			{
-				m_AsyncGuard = true;
 				try
 				{
 					try
@@ -425,7 +424,7 @@ namespace ObteZo.ModuleRecovery.Services
 				{
 					// The guard is cleared even when the operation throws, so a single failure
 					// does not block every later guarded call.
-					m_AsyncGuard = false;
+					Interlocked.Exchange(ref m_AsyncGuard, 0);
 				}
 			}
 

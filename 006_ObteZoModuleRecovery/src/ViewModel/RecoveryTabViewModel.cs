@@ -269,13 +269,13 @@ namespace ObteZo.ModuleRecovery.ViewModel
                     IsAlienDatabase = result.AlienDatabase;
 
                     // An empty session id from the service means the database was not accepted as
-                    // a content database. The connection string is then cleared instead of
-                    // browsing.
+                    // a content database. It is then detached again and the connection string
+                    // cleared instead of browsing.
                     bool isRightDb = result.SessionId != Guid.Empty;
 
                     if (!isRightDb)
                     {
-                        ApplicationDataContext.Instance.ConnectionString = string.Empty;
+                        DetachDatabase();
                         DialogService.ShowErrorDialog(string.Format(MessageResource.InvalidContentDatabase_1, xiConnectionString));
                     }
                     else

@@ -321,8 +321,9 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 IsWrongSafesetPath = false;
                 // The metadata lives beside the safeset folder. For example, C:\S\Data with token
                 // {X} gives C:\S\MetaData\{X}.xml.
-                var parentDir = new DirectoryInfo(cleanSafesetPath).Parent.FullName;
-                var metaDataFileName = String.Format("{0}\\MetaData\\{1}.xml", parentDir, m_MetaDataFileGUID);
+                // A drive root has no parent, and so no metadata beside it.
+                var parentDir = new DirectoryInfo(cleanSafesetPath).Parent;
+                var metaDataFileName = parentDir == null ? null : String.Format("{0}\\MetaData\\{1}.xml", parentDir.FullName, m_MetaDataFileGUID);
 
                 if (!File.Exists(metaDataFileName)) 
                 {
@@ -422,9 +423,11 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                            ))
                     {
                         var databaseFilesAssociation = new DatabaseFilesAssociation(databaseName);
+                        // A name holding an apostrophe is quoted with double quotes instead.
+                        var databaseNameLiteral = databaseName.Contains("'") ? "\"" + databaseName + "\"" : "'" + databaseName + "'";
 
                         // Only files of type 0 or 1 are listed as attachable files.
-                        var xPathExpFileNames = xDoc.Compile(String.Format("metadata/objects/object[@type='MSSQLServer']/databases/database[@name='{0}']/data-files/data-file[@type='0' or @type='1']", databaseName));
+                        var xPathExpFileNames = xDoc.Compile(String.Format("metadata/objects/object[@type='MSSQLServer']/databases/database[@name={0}]/data-files/data-file[@type='0' or @type='1']", databaseNameLiteral));
                         var xFileNodeIterator = xDoc.Select(xPathExpFileNames);
                         while (xFileNodeIterator.MoveNext())
                         {
@@ -436,7 +439,7 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                         }
 
 
-                        var xPathExpBlobFile = xDoc.Compile(String.Format("metadata/objects/object[@type='MSSQLServer']/databases/database[@name='{0}']/data-files/data-file[@type='2']", databaseName));
+                        var xPathExpBlobFile = xDoc.Compile(String.Format("metadata/objects/object[@type='MSSQLServer']/databases/database[@name={0}]/data-files/data-file[@type='2']", databaseNameLiteral));
                         var xBLOBFileNodeIterator = xDoc.Select(xPathExpBlobFile);
                         // Type 2 entries are not listed. They only set HasBlobStorage.
                         if (xBLOBFileNodeIterator.Count > 0)

@@ -99,12 +99,17 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                     DatabaseWizardModel.ErrorDetails = result.Message;
                     WizardWindowViewModel.Current.CurrentView = new SummaryView();
                 }
-                else
+                else if (result.Success)
                 {
-                    // A detach completion always returns to file selection, without checking
-                    // result.Success.
                     DatabaseWizardModel.IsDbAttached = false;
                     WizardWindowViewModel.Current.CurrentView = new FilesSelectionView();
+                }
+                else
+                {
+                    // A failed detach leaves the database attached, as the error path does.
+                    DatabaseWizardModel.IsDbAttached = true;
+                    DatabaseWizardModel.ErrorDetails = result.Message;
+                    WizardWindowViewModel.Current.CurrentView = new SummaryView();
                 }
             });
 

@@ -467,10 +467,14 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                 },
                 delegate(Exception ex)
                 {
-                    // On error the token is released but IsSearchBusy stays true and the
-                    // placeholder remains, so Next stays disabled.
+                    // On error the list is left empty, so the next visit of the step searches
+                    // again; a typed instance can still be used.
                     SqlInstancesCancellationToken.Dispose();
                     SqlInstancesCancellationToken = null;
+                    SqlInstances.Clear();
+                    SelectedSqlInstance = null;
+                    IsSearchBusy = false;
+                    Validate();
                 },
                 delegate
                 {
@@ -483,10 +487,8 @@ namespace ObteZo.CommonControls.DatabaseWizard.ViewModels
                     {
                         SqlInstances.Add(sqlInstance.Name);
                     }
-                    if (SqlInstances.Count > 0)
-                    {
-                        SelectedSqlInstance = SqlInstances.First();
-                    }
+                    // No instance found leaves nothing selected, not the loading placeholder.
+                    SelectedSqlInstance = SqlInstances.FirstOrDefault();
                     IsSearchBusy = false;
                     Validate();
                 }

@@ -51,42 +51,47 @@ namespace ObteZo.ModuleRecovery.ViewModel.SaveToDisk
             Window window = sender as Window;
             Framework.UI.DisableCloseButton(window);
 
-            //
-            // SaveToDiskTaskInfo
-            // 
-            ApplicationDataContext.Instance.SourceObjects.Select
-            (
-                o => new SaveToDiskTaskInfo
-                {
-                    DocumentName = (o as ListItem).DocumentName,
-                    ObjectId = o.Id,
-                    ListId = o.ListId,
-                    ParentWebSiteId = o.ParentWebId,
-                    Url = (o as ListItem).WebSiteRelativeUrl,
-                    Versions = new ObservableCollection<DocumentVersion>
-                        (
-                        (o as ListItem).Versions.Select
-                        (v => new DocumentVersion { Version = v.VersionLabel, Level = v.Level }).OrderByDescending
-                            (
-                                dv => double.Parse(dv.Version, CultureInfo.InvariantCulture)
-                            )
-                        )
-                }).ToList().ForEach
+            try
+            {
+                //
+                // SaveToDiskTaskInfo
+                // 
+                ApplicationDataContext.Instance.SourceObjects.Select
                 (
-                    t =>
+                    o => new SaveToDiskTaskInfo
                     {
-                        // Versions are sorted newest first, so this preselects the latest; First()
-                        // throws if a document has no versions.
-                        t.Version = t.Versions.First();
-                        Data.Add(t);
-                    }
-                 );
-        // Refresh is called once after all tasks are added.
-        Data.Refresh();
-
-            // Not reached if building fails, for example when a version label does not parse as a
-            // number.
-            Framework.UI.EnableCloseButton(window);
+                        DocumentName = (o as ListItem).DocumentName,
+                        ObjectId = o.Id,
+                        ListId = o.ListId,
+                        ParentWebSiteId = o.ParentWebId,
+                        Url = (o as ListItem).WebSiteRelativeUrl,
+                        Versions = new ObservableCollection<DocumentVersion>
+                            (
+                            (o as ListItem).Versions.Select
+                            (v => new DocumentVersion { Version = v.VersionLabel, Level = v.Level }).OrderByDescending
+                                (
+                                    dv => System.Version.Parse(dv.Version)
+                                )
+                            )
+                    }).ToList().ForEach
+                    (
+                        t =>
+                        {
+                            // Versions are sorted newest first, so this preselects the latest; First()
+                            // throws if a document has no versions.
+                            t.Version = t.Versions.First();
+                            Data.Add(t);
+                        }
+                     );
+                // Refresh is called once after all tasks are added.
+                Data.Refresh();
+            }
+            finally
+            {
+                // Re-enabled also when building fails, for example when a version label does not
+                // parse as a version.
+                Framework.UI.EnableCloseButton(window);
+            }
         }
 
         /// <summary>

@@ -381,16 +381,16 @@ namespace ObteZo.ModuleRecovery.ViewModel.Shim
 
                     if (typeof(TObject) == typeof(WebSite))
                     {
-                        parentFilteredData = FullData.AsParallel().Where(item => item != null && item.SiteCollectionId == xiParent.Id);
+                        parentFilteredData = FullData.AsParallel().AsOrdered().Where(item => item != null && item.SiteCollectionId == xiParent.Id);
                     }
                     else if (typeof(TObject) == typeof(List))
                     {
-                        parentFilteredData = FullData.AsParallel().Where(list => list != null && list.ParentWebId == xiParent.Id);
+                        parentFilteredData = FullData.AsParallel().AsOrdered().Where(list => list != null && list.ParentWebId == xiParent.Id);
                     }
                     else if (typeof(TObject) == typeof(ListItem))
                     {
                         // This assumes that every non-null item has a Parent.
-                        parentFilteredData = FullData.AsParallel().Where(list => list != null && list.Parent.Id == xiParent.Id);
+                        parentFilteredData = FullData.AsParallel().AsOrdered().Where(list => list != null && list.Parent.Id == xiParent.Id);
                     }
 
                     if (parentFilteredData != null)

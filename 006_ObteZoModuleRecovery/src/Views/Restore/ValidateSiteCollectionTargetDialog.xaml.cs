@@ -32,8 +32,8 @@ namespace ObteZo.ModuleRecovery.Views.Restore
             new UIPropertyMetadata(false));
 
         /// <summary>
-        /// Defaults to true so Restore stays enabled until an edit finds a wildcard path with no
-        /// site name.
+        /// Set on Loaded and on every edit: false while a row has no managed path, or a wildcard
+        /// path with no site name.
         /// </summary>
         public static readonly DependencyProperty IsValidProperty = DependencyProperty.Register("IsValid", typeof(bool), typeof(ValidateSiteCollectionTargetDialog),
             new UIPropertyMetadata(true));
@@ -189,6 +189,7 @@ namespace ObteZo.ModuleRecovery.Views.Restore
             this.IsManagedPathMissed = this.Data.Any();
             this.IsOverwrittenConflict = this.OverwrittenData.Any();
             this.IsCopyExist = this.ExistingSiteCollectionsUrls.Any();
+            this.TextBox_TextChanged(this, xiEventArgs);
         }
 
         private void ButtonRestore_Click(Object xiSender, RoutedEventArgs xiEventArgs)
@@ -204,9 +205,10 @@ namespace ObteZo.ModuleRecovery.Views.Restore
         /// </summary>
         private void TextBox_TextChanged(Object xiSender, RoutedEventArgs xiEventArgs)
         {
-            // A name is required only where the chosen path is a wildcard inclusion. A row with no
-            // selected path dereferences null here.
-            this.IsValid = !this.Data.Any(r => r.SelectedManagedPath.IsWildcardInclusion && string.IsNullOrWhiteSpace(r.TargetName));
+            // Every row needs a path, and a name where the chosen path is a wildcard inclusion; the
+            // placeholder text is no name.
+            this.IsValid = !this.Data.Any(r => r.SelectedManagedPath == null || (r.SelectedManagedPath.IsWildcardInclusion &&
+                (string.IsNullOrWhiteSpace(r.TargetName) || r.TargetName == Messages.EnterSiteCollectionNameText)));
         }
 
         /// <summary>
@@ -223,8 +225,8 @@ namespace ObteZo.ModuleRecovery.Views.Restore
         }
 
         /// <summary>
-        /// Restores the placeholder when the box is left empty. The placeholder is not blank, so a
-        /// wildcard row left at the placeholder still counts as named.
+        /// Restores the placeholder when the box is left empty; validation does not count it as a
+        /// name.
         /// </summary>
         private void TextBox_LostFocus(Object xiSender, RoutedEventArgs xiEventArgs)
         {
