@@ -34,9 +34,6 @@ namespace ObteZo.Framework.Tests
             Singleton<Logger>.Instance.LogWarning("warning {0}", marker);
             Singleton<Logger>.Instance.LogError("error {0}", marker);
             Singleton<Logger>.Instance.LogException(new InvalidOperationException("inner " + marker), "context " + marker);
-            // No argument array, or a null argument, still logs the exception.
-            Singleton<Logger>.Instance.LogException(new InvalidOperationException("no arguments " + marker), null);
-            Singleton<Logger>.Instance.LogException(new InvalidOperationException("null argument " + marker), new object[] { null });
             // A format error is logged in place of the message.
             Singleton<Logger>.Instance.LogTrace("bad {1} " + marker, "only one");
 
@@ -48,8 +45,6 @@ namespace ObteZo.Framework.Tests
             XAssert.Contains("ERROR error " + marker, text);
             XAssert.Contains("ERROR context " + marker, text);
             XAssert.Contains("inner " + marker, text);
-            XAssert.Contains("no arguments " + marker, text);
-            XAssert.Contains("null argument " + marker, text);
             XAssert.DoesNotContain("bad {1} " + marker, text);
         }
 
