@@ -521,68 +521,65 @@ namespace ObteZo.Shell
 
                     bool createdNew;
 
-                    var mutex = new System.Threading.EventWaitHandle(
+                    // The handle is closed after each poll, whichever process made the event.
+                    using (var mutex = new System.Threading.EventWaitHandle(
                         false, 
                         EventResetMode.ManualReset, 
                         @"GRT.RECOVERYSERVICE.GUARD.EF97BE11-DAA1-4BE4-BC6C-99DB5DD2FC29",
-                        out createdNew);
-                    // If createdNew is false, another process already created the event. This
-                    // process then waits up to one minute for it to be signaled.
-                    if (!createdNew)
+                        out createdNew))
                     {
-                        try
+                        // If createdNew is false, another process already created the event. This
+                        // process then waits up to one minute for it to be signaled.
+                        if (!createdNew)
                         {
-                            Mouse.OverrideCursor = Cursors.Wait;
+                            try
+                            {
+                                Mouse.OverrideCursor = Cursors.Wait;
 
-                            // Wait for one minute.
-                            if (!mutex.WaitOne((int)TimeSpan.FromMinutes(1).TotalMilliseconds))
+                                // Wait for one minute.
+                                if (!mutex.WaitOne((int)TimeSpan.FromMinutes(1).TotalMilliseconds))
+                                {
+                                    result = false;
+                                    Singleton<Logger>.Instance.LogError(MessageResource.UnableInitializeApplicationText);
+
+                                    this.HideSplashScreen(false);
+
+                                    MessageBox.Show(
+                                        MessageResource.UnableInitializeApplicationText,
+                                        MessageResource.UnableInitializeApplicationCaption,
+                                        MessageBoxButton.OK);
+                                }
+
+                                // The attempt count is zero-based, so a signal found on the first poll
+                                // logs 0. This line and the break run whether or not the wait timed
+                                // out.
+                                Singleton<Logger>.Instance.LogTrace(
+                                    "Signaled after {0} attempts.",
+                                    i);
+
+                                break;
+                            }
+                            catch (AbandonedMutexException e)
+                            {
+                                // The two catches below do not break out of the loop. They leave
+                                // result false and the loop polls again.
+                                result = false;
+                                Singleton<Logger>.Instance.LogException(
+                                    e, MessageResource.RecoveryServiceUnableToStartText);
+                            }
+                            catch (ObjectDisposedException e)
                             {
                                 result = false;
-                                Singleton<Logger>.Instance.LogError(MessageResource.UnableInitializeApplicationText);
-
-                                this.HideSplashScreen(false);
-
-                                MessageBox.Show(
-                                    MessageResource.UnableInitializeApplicationText,
-                                    MessageResource.UnableInitializeApplicationCaption,
-                                    MessageBoxButton.OK);
+                                Singleton<Logger>.Instance.LogException(
+                                    e, MessageResource.RecoveryServiceUnableToStartText);
                             }
-
-                            // The attempt count is zero-based, so a signal found on the first poll
-                            // logs 0. This line and the break run whether or not the wait timed
-                            // out.
-                            Singleton<Logger>.Instance.LogTrace(
-                                "Signaled after {0} attempts.",
-                                i);
-
-                            break;
+                            finally
+                            {
+                                // Runs on every path out of the wait, so the wait cursor set above
+                                // never stays on screen.
+                                Mouse.OverrideCursor = null;
+                            }
                         }
-                        catch (AbandonedMutexException e)
-                        {
-                            // The two catches below do not break out of the loop. They leave
-                            // result false and the loop polls again.
-                            result = false;
-                            Singleton<Logger>.Instance.LogException(
-                                e, MessageResource.RecoveryServiceUnableToStartText);
-                        }
-                        catch (ObjectDisposedException e)
-                        {
-                            result = false;
-                            Singleton<Logger>.Instance.LogException(
-                                e, MessageResource.RecoveryServiceUnableToStartText);
-                        }
-                        finally
-                        {
-                            // Runs on every path out of the wait, so the wait cursor set above
-                            // never stays on screen.
-                            Mouse.OverrideCursor = null;
-                            mutex.Dispose();
-                        }
-                    }
-                    else
-                    {
-                        // This process made the event, so the host has not; the next poll asks again.
-                        mutex.Dispose();
                     }
                 }
 
